@@ -1,7 +1,7 @@
 /*
  * Holds the in-memory shape of one journal operation and its ordered change items.
  * OperationJournal fills these objects when writing and when reading back, and the revert result
- * types report outcomes and manually altered items.
+ * types beside RevertEngine report outcomes and manually altered items.
  */
 using Evdebex.Core.Changes;
 
@@ -49,13 +49,3 @@ public sealed class ChangeRecord
     public required string Before { get; init; }
     public required string After { get; init; }
 }
-
-/// <summary>
-/// The outcome of reverting one operation, with any items found altered since they were applied and
-/// any error texts.
-/// </summary>
-public sealed record RevertResult(long OperationId, RevertOutcome Outcome,
-    IReadOnlyList<RevertConflict> Conflicts, IReadOnlyList<string> Errors);
-
-/// <summary>Elle değiştirilmiş kalem (eylem 8.5 no 3).</summary>
-public sealed record RevertConflict(ChangeRecord Change, string Current);

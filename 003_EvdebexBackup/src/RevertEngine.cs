@@ -24,7 +24,7 @@ public enum RevertOutcome
 }
 
 /// <summary>Elle değiştirilmiş bir hedef: şu anki değer ile kaydedilen "sonra" değeri uyuşmuyor.</summary>
-public sealed record RevertConflict(ChangeRecord Change, string? CurrentValue);
+public sealed record RevertConflict(ChangeRecord Change, string Current);
 
 /// <summary>
 /// Conflicts is filled only for ConflictsNeedConfirmation and Errors only for Failed; every other

@@ -22,3 +22,44 @@ public enum AccentPreset
     Violet,
     Green,
 }
+
+/// <summary>
+/// The user's settings, saved as JSON by the app. The defaults are what a first run shows.
+/// </summary>
+public sealed class AppSettings
+{
+    public ThemeMode Theme { get; set; }
+
+    public AccentPreset Accent { get; set; }
+
+    public AppLanguage Language { get; set; }
+
+    public double FontScale { get; set; } = 1.0;
+
+    public bool AnimationsEnabled { get; set; } = true;
+
+    public bool CloseToTray { get; set; }
+
+    public bool ShowTrayIcon { get; set; } = true;
+
+    /// <summary>Closing to the tray needs the tray icon, or the window could not be brought back.</summary>
+    public bool EffectiveCloseToTray => CloseToTray && ShowTrayIcon;
+
+    public bool UpdateAutoCheck { get; set; } = true;
+
+    public DateTime? LastUpdateCheckUtc { get; set; }
+
+    public string? LastRunVersion { get; set; }
+
+    public bool RestorePointForRiskyChanges { get; set; } = true;
+
+    public Memory.MemoryAreas MemoryAreas { get; set; } = Memory.MemoryAreas.ProcessWorkingSets;
+
+    public bool MemoryAutoEnabled { get; set; }
+
+    public int MemoryAutoThreshold { get; set; } = 85;
+
+    public int MemoryAutoCooldownMinutes { get; set; } = 10;
+
+    public bool MemoryAutoNotify { get; set; } = true;
+}
