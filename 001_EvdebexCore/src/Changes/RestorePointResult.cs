@@ -25,4 +25,4 @@ public enum RestorePointOutcome
 public sealed record RestorePointResult(
     RestorePointOutcome Outcome,
     long? SequenceNumber,
-    string Message);
+    string? Message);

@@ -43,15 +43,15 @@ public static class RepairTexts
         }
 
         // Any kind that is not one of the two SFC kinds counts as DISM.
-        var tool = s.Kind is RepairKind.SfcScan or RepairKind.SfcVerify ? "Sfc" : "Dism";
-        // For example, a DISM run with verdict NoProblemFound gives "Rep_E_Dism_NoProblemFound".
+        var tool = s.Kind is RepairKind.SfcScanNow or RepairKind.SfcVerifyOnly ? "Sfc" : "Dism";
+        // For example, a DISM run with verdict Healthy gives "Rep_E_Dism_Healthy".
         var key = $"Rep_E_{tool}_{s.Verdict}";
 
-        // A verify-only SFC run that needs attention gets its own explanation.
-        if (s.Verdict == RepairVerdict.NeedsAttention && s.Kind == RepairKind.SfcVerify)
+        // A verify-only SFC run that found corruption gets its own explanation.
+        if (s.Verdict == RepairVerdict.CorruptionFound && s.Kind == RepairKind.SfcVerifyOnly)
         {
-            // Only this combination replaces the built key. An SfcScan run needing attention keeps
-            // "Rep_E_Sfc_NeedsAttention".
+            // Only this combination replaces the built key. An SfcScanNow run that found
+            // corruption keeps "Rep_E_Sfc_CorruptionFound".
             key = "Rep_E_SfcVerify_CorruptionFound";
         }
 
@@ -70,8 +70,8 @@ public static class RepairTexts
             RepairState.Cancelled => "Neutral",
             _ => s.Verdict switch
             {
-                RepairVerdict.NoProblemFound or RepairVerdict.Repaired => "Good",
-                RepairVerdict.NeedsAttention or RepairVerdict.Unknown => "Attention",
+                RepairVerdict.Healthy or RepairVerdict.Repaired => "Good",
+                RepairVerdict.CorruptionFound or RepairVerdict.Unknown => "Attention",
                 _ => "Danger",
             },
         };
@@ -92,7 +92,7 @@ public static class RepairTexts
 
         // SFC codes are shown as plain numbers. Other kinds use X8, which pads to eight hex
         // digits, so 5 becomes "0x00000005".
-        return s.Kind is RepairKind.SfcScan or RepairKind.SfcVerify
+        return s.Kind is RepairKind.SfcScanNow or RepairKind.SfcVerifyOnly
             ? Loc.Instance.Format("Rep_ExitCode", code)
             : Loc.Instance.Format("Rep_HResult", "0x" + code.ToString("X8", CultureInfo.InvariantCulture));
     }
@@ -109,7 +109,7 @@ public static class RepairTexts
         // because they have no SFC log.
         if (s.Sfc is not { } log)
         {
-            return s.Kind is RepairKind.SfcScan or RepairKind.SfcVerify
+            return s.Kind is RepairKind.SfcScanNow or RepairKind.SfcVerifyOnly
                 ? Loc.Instance["Rep_SfcLogMissing"]
                 : null;
         }

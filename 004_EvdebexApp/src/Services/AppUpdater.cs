@@ -100,8 +100,8 @@ public sealed class AppUpdater : IShutdownParticipant, IDisposable
 
         // Invalid manifests and cancellations are logged above but get no history entry. Before
         // and after are both the running version because nothing was installed.
-        if (result.Status == UpdateStatus.Error
-            && result.Failure is not (UpdateFailure.InvalidManifest or UpdateFailure.Cancelled))
+        if (result.Status == UpdateStatus.Failed
+            && result.Failure is not (UpdateFailure.ManifestInvalid or UpdateFailure.Cancelled))
         {
             // The reason text is looked up by the failure's enum name appended to "Upd_Fail_".
             Record(Loc.Instance.Format("Upd_HistoryRejected", Loc.Instance["Upd_Fail_" + result.Failure]),
@@ -186,10 +186,10 @@ public sealed class AppUpdater : IShutdownParticipant, IDisposable
         }
 
         AppLog.Info("Güncelleme kurulumu başlatıldı: " + CurrentVersion.ToString(3) + " → " + manifest.Version);
-        // Recorded as applied once the installer starts, not when it finishes; the next start's
+        // Recorded as completed once the installer starts, not when it finishes; the next start's
         // RecordVersionChange logs the version actually reached.
         Record(Loc.Instance.Format("Upd_HistoryInstalling", manifest.Version), CurrentVersion.ToString(3),
-            manifest.Version, OperationStatus.Applied);
+            manifest.Version, OperationStatus.Completed);
         return InstallerLaunch.Started;
     }
 
@@ -216,7 +216,7 @@ public sealed class AppUpdater : IShutdownParticipant, IDisposable
             bool isUpdate = UpdateRules.TryParseVersion(lastRun, out Version? previous) && previous < CurrentVersion;
             AppLog.Info("OxPerf sürümü değişti: " + lastRun + " → " + current);
             Record(Loc.Instance.Format(isUpdate ? "Upd_HistoryUpdated" : "Upd_HistoryChanged", lastRun, current),
-                lastRun, current, OperationStatus.Applied);
+                lastRun, current, OperationStatus.Completed);
         }
 
         // Saving the current version makes later starts return early at the equality check above.
@@ -266,7 +266,7 @@ public sealed class AppUpdater : IShutdownParticipant, IDisposable
             // Each event is stored as one completed operation with a single change target whose
             // before and after values are version strings.
             journal.RecordCompleted("app.update", title,
-                [(new ChangeTarget("update", "version", PrivilegeLevel.Standard), before, after)],
+                [(new ChangeTarget("update", "version", PrivilegeLevel.User), before, after)],
                 status, error, DateTime.UtcNow, null);
         }
         catch (Exception e)

@@ -6,6 +6,7 @@
  */
 using Evdebex.Backup;
 using Evdebex.Core;
+using Evdebex.Core.Changes;
 using Evdebex.Core.Diagnostics;
 using Evdebex.Core.Lifetime;
 using Evdebex.Optimization.Pipeline;
@@ -21,8 +22,9 @@ public sealed class ChangeServices : IShutdownParticipant
 {
     /// <summary>
     /// Agent and Executor always exist; Runner and Reverter are created only when a journal opened.
+    /// A test hands in its own executor.
     /// </summary>
-    private ChangeServices(OperationJournal? journal, string? journalError, int interrupted)
+    internal ChangeServices(OperationJournal? journal, string? journalError, int interrupted, IChangeExecutor? executor = null)
     {
         Journal = journal;
         JournalError = journalError;
@@ -30,7 +32,7 @@ public sealed class ChangeServices : IShutdownParticipant
 
         // The agent executable is expected beside the app's own binaries.
         Agent = new AgentClient(Path.Combine(AppContext.BaseDirectory, "OxPerf.Agent.exe"));
-        Executor = new ChangeRouter(Agent);
+        Executor = executor ?? new ChangeRouter(Agent);
         if (journal is not null)
         {
             Runner = new OperationRunner(Executor, journal, new AgentRestorePointService(Agent));
@@ -50,7 +52,7 @@ public sealed class ChangeServices : IShutdownParticipant
 
     public AgentClient Agent { get; }
 
-    public ChangeRouter Executor { get; }
+    public IChangeExecutor Executor { get; }
 
     public OperationRunner? Runner { get; }
 

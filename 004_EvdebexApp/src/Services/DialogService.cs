@@ -1,5 +1,4 @@
 using System.Windows;
-using Evdebex.App.Views.Windows;
 
 namespace Evdebex.App.Services;
 

@@ -5,9 +5,7 @@
 using System.Net.Http;
 using System.Security.Cryptography;
 using Evdebex.App.ViewModels;
-using Evdebex.App.Views.Windows;
 using Evdebex.Core.Diagnostics;
-using Evdebex.Core.Security;
 
 namespace Evdebex.App.Services;
 

@@ -2,7 +2,6 @@
  * Says whether a memory cleanup was started manually or automatically.
  */
 using System.Windows;
-using Evdebex.Core.I18n;
 using Evdebex.Hardware;
 
 namespace Evdebex.App.Services;

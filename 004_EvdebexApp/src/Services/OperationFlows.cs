@@ -70,7 +70,7 @@ internal static class OperationFlows
     {
         switch (result.Outcome)
         {
-            case RunOutcome.Completed:
+            case RunOutcome.Applied:
             {
                 // Parts are appended in order: the applied text, the optional restart note, then
                 // restore point info. For example, restart set and a created restore point with
@@ -90,7 +90,7 @@ internal static class OperationFlows
             }
             // Already-applied and restore-point-declined outcomes return a status line and show no
             // dialog.
-            case RunOutcome.AlreadyApplied:
+            case RunOutcome.NothingToDo:
                 return Loc.Instance.Format("Perf_AlreadyApplied", title);
             case RunOutcome.ElevationDenied:
                 dialogs.Show(new DialogRequest(title!, Loc.Instance["Perf_ElevationDenied"],
@@ -105,7 +105,7 @@ internal static class OperationFlows
                 dialogs.Show(new DialogRequest(
                     title!, OperationFlows.DescribeFailure(result),
                     Loc.Instance["Dialog_Ok"],
-                    Icon: DialogKind.Danger,
+                    Kind: DialogKind.Danger,
                     Details: result.Message is null ? null : new[] { result.Message }));
                 return null;
         }
@@ -128,7 +128,7 @@ internal static class OperationFlows
             Loc.Instance["Confirm_Revert_Title"],
             Loc.Instance.Format("Confirm_Revert_Body", title, operation.Changes.Count),
             Loc.Instance["Perf_Revert"], Loc.Instance["Dialog_Cancel"], DialogKind.Warning,
-            Detail: needsAdmin ? Loc.Instance["Confirm_AdminNote"] : null));
+            Note: needsAdmin ? Loc.Instance["Confirm_AdminNote"] : null));
     }
 
     /// <summary>
@@ -148,7 +148,7 @@ internal static class OperationFlows
         var result = await Task.Run(
             () => reverter.RevertAsync(opId, false, ct), ct).ConfigureAwait(true);
 
-        if (result.Outcome == RevertOutcome.Conflict)
+        if (result.Outcome == RevertOutcome.ConflictsNeedConfirmation)
         {
             // Each conflict is listed as its target label followed by three values described by
             // the executor: the value before, the value the change set, and the current value.
@@ -168,16 +168,16 @@ internal static class OperationFlows
                 () => reverter.RevertAsync(opId, true, ct), ct).ConfigureAwait(true);
         }
 
-        // Only Completed fills the message. NothingToRevert and the other failures show their own
+        // Only Reverted fills the message. NotRevertible and the other failures show their own
         // dialog and still return true with a null message.
         switch (result.Outcome)
         {
-            case RevertOutcome.Completed:
+            case RevertOutcome.Reverted:
                 return (true, Loc.Instance.Format("Perf_Reverted", title));
-            case RevertOutcome.NothingToRevert:
+            case RevertOutcome.NotRevertible:
                 dialogs.Show(new DialogRequest(
                     Loc.Instance["Confirm_Revert_Title"], Loc.Instance["Result_NotRevertible"],
-                    Loc.Instance["Dialog_Ok"], Icon: DialogKind.Info));
+                    Loc.Instance["Dialog_Ok"], Kind: DialogKind.Info));
                 return (true, null);
             default:
                 // The failure text is formatted with an empty argument and trimmed at the end, and
@@ -185,7 +185,7 @@ internal static class OperationFlows
                 dialogs.Show(new DialogRequest(
                     Loc.Instance["Status_RevertFailed"],
                     Loc.Instance.Format("Result_RevertFailed", string.Empty).TrimEnd(),
-                    Loc.Instance["Dialog_Ok"], Icon: DialogKind.Danger, Details: result.Errors));
+                    Loc.Instance["Dialog_Ok"], Kind: DialogKind.Danger, Details: result.Errors));
                 return (true, null);
         }
     }

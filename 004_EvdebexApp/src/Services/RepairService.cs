@@ -70,7 +70,7 @@ public sealed class RepairService
         try
         {
             // Ajanın durumu yoklanır; yanıt kullanılmaz.
-            await agent.SendAsync(new AgentRequest { Command = AgentCommand.Status })
+            await agent.SendAsync(new AgentRequest { Command = AgentCommand.Status }, cancel)
                 .ConfigureAwait(true);
 
             // Sistemi değiştiren onarımdan önce restore noktası; oluşturulamıyorsa kullanıcı karar verir.
@@ -86,15 +86,15 @@ public sealed class RepairService
                 {
                     Command = AgentCommand.CreateRestorePoint,
                     Description = Loc.Instance.Format("Rep_RestorePointName", Loc.Instance["Rep_Name_" + kind])
-                }).ConfigureAwait(true);
-                // A response without a restore point result is treated as Unavailable, keeping the
+                }, cancel).ConfigureAwait(true);
+                // A response without a restore point result is treated as Failed, keeping the
                 // agent's error as its message.
                 rp = created.RestorePoint
-                     ?? new RestorePointResult(RestorePointOutcome.Unavailable, null, created.Error);
+                     ?? new RestorePointResult(RestorePointOutcome.Failed, null, created.Error);
 
-                // Only Unavailable asks the user; every other outcome proceeds. Declining returns
+                // Only Failed asks the user; every other outcome proceeds. Declining returns
                 // an Idle status and touches neither the agent's repair nor the journal.
-                if (rp.Outcome == RestorePointOutcome.Unavailable && !continueWithoutRestorePoint(rp))
+                if (rp.Outcome == RestorePointOutcome.Failed && !continueWithoutRestorePoint(rp))
                 {
                     AppLog.Info($"Onarım başlatılmadı: geri yükleme noktası oluşturulamadı ve kullanıcı devam etmedi ({kind}).");
                     return new RepairRun(RepairStatus.Idle, rp, false, null);
@@ -102,7 +102,7 @@ public sealed class RepairService
             }
 
             var response = await agent.SendAsync(new AgentRequest
-                { Command = AgentCommand.StartRepair, Repair = kind }).ConfigureAwait(true);
+                { Command = AgentCommand.StartRepair, Repair = kind }, cancel).ConfigureAwait(true);
             // A rejected start is recorded as a failed repair carrying the agent's error.
             if (!response.Success)
                 return Finish(kind, Failed(kind, response.Error), rp, response.Error);
@@ -129,11 +129,11 @@ public sealed class RepairService
                     RepairKindInfo.CanCancel(kind))
                 {
                     cancelRequested = true;
-                    await agent.SendAsync(new AgentRequest { Command = AgentCommand.CancelRepair })
+                    await agent.SendAsync(new AgentRequest { Command = AgentCommand.CancelRepair }, CancellationToken.None)
                                .ConfigureAwait(true);
                 }
 
-                var poll = await agent.SendAsync(new AgentRequest { Command = AgentCommand.RepairStatus })
+                var poll = await agent.SendAsync(new AgentRequest { Command = AgentCommand.RepairStatus }, CancellationToken.None)
                                       .ConfigureAwait(true);
                 // A poll without a status becomes a Failed status holding the agent's error.
                 current = poll.RepairStatus ?? Failed(kind, poll.Error);
@@ -172,15 +172,11 @@ public sealed class RepairService
         AppLog.Info($"Onarım sonucu: {kind} → {status.State}, {status.Verdict}, kod {status.Code}");
 
         var journal = _changes.Journal;
-        // Completed with a restart verdict maps to RestartRequired, Completed otherwise to
-        // Succeeded, and any other state to Failed.
+        // A finished run is recorded as Completed, and any other state as Failed.
         if (journal is not null)
         {
-            // Tamamlanan onarım yeniden başlatma gerektiriyorsa ayrı durumla kaydedilir.
-            var operationStatus = status.State == RepairState.Completed
-                ? status.Verdict == RepairVerdict.RestartRequired
-                    ? OperationStatus.RestartRequired
-                    : OperationStatus.Succeeded
+            var operationStatus = status.State == RepairState.Finished
+                ? OperationStatus.Completed
                 : OperationStatus.Failed;
             var title = Loc.Instance.Format("Rep_HistoryTitle",
                 Loc.Instance["Rep_Name_" + kind], RepairTexts.Verdict(status));
@@ -188,7 +184,7 @@ public sealed class RepairService
             {
                 // The entry has one Administrator-level target named after the kind, with "—" as
                 // the before value and the verdict text as the after value. Error text is stored
-                // only when the status is not Succeeded, preferring the caller's error over the
+                // only when the status is not Completed, preferring the caller's error over the
                 // Windows message; a missing start time falls back to now.
                 journal.RecordCompleted(
                     "repair." + kind, title,
@@ -196,7 +192,7 @@ public sealed class RepairService
                         (new ChangeTarget("repair", kind.ToString(), PrivilegeLevel.Administrator),
                          "—", RepairTexts.Verdict(status)) },
                     operationStatus,
-                    operationStatus != OperationStatus.Succeeded ? error ?? status.WindowsMessage : null,
+                    operationStatus != OperationStatus.Completed ? error ?? status.WindowsMessage : null,
                     status.StartedUtc ?? DateTime.UtcNow,
                     rp);
             }

@@ -9,6 +9,7 @@
 using System.Windows;
 using System.Windows.Media;
 using Evdebex.Core.Settings;
+using ThemeMode = Evdebex.Core.Settings.ThemeMode;
 
 namespace Evdebex.App.Services;
 

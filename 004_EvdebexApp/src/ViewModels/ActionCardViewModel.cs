@@ -69,27 +69,27 @@ public sealed partial class ActionItemViewModel : ObservableObject
     public string SideEffects => Loc.Instance[Action.SideEffectsKey];
 
     /// <summary>
-    /// The key is built from the enum name, so Risk Safe looks up "Risk_Safe".
+    /// The key is built from the enum name, so Risk Low looks up "Risk_Low".
     /// </summary>
     public string RiskText => Loc.Instance["Risk_" + Action.Risk];
 
     /// <summary>Whether the risk badge is shown; nothing is flagged for a safe action.</summary>
-    public bool IsRisky => Action.Risk != OptimizationRisk.Safe;
+    public bool IsRisky => Action.Risk != RiskLevel.Low;
 
     /// <summary>True when at least one target is machine-wide.</summary>
-    public bool NeedsAdministrator => Action.PlanChanges().Any(c => c.Target.Privilege == PrivilegeLevel.Admin);
+    public bool NeedsAdministrator => Action.PlanChanges().Any(c => c.Target.Privilege == PrivilegeLevel.Administrator);
 
     public bool RequiresRestart => Action.RequiresRestart;
 
     /// <summary>
-    /// The key is built the same way, so Pending reads "ActionState_Pending".
+    /// The key is built the same way, so NotApplied reads "ActionState_NotApplied".
     /// </summary>
     public string StateText => Loc.Instance["ActionState_" + State];
 
     /// <summary>
     /// Applied and Unknown both leave Apply disabled, and so does any state after a read error.
     /// </summary>
-    public bool CanApply => State is ActionState.Pending or ActionState.PartiallyApplied;
+    public bool CanApply => State is ActionState.NotApplied or ActionState.Partial;
 
     /// <summary>Receives a preview computed off the UI thread.</summary>
     public void Update(ActionPreview preview)
@@ -105,14 +105,14 @@ public sealed partial class ActionItemViewModel : ObservableObject
                 c.CurrentText,
                 c.DesiredText,
                 c.AlreadyApplied,
-                c.Target.Privilege == PrivilegeLevel.Admin))
+                c.Target.Privilege == PrivilegeLevel.Administrator))
             .ToList();
         // A preview that is fully applied gives Applied. Otherwise a single applied change is
-        // enough for PartiallyApplied. For example, with three changes and one applied, the state
-        // is PartiallyApplied. With none applied, or no changes at all, the state is Pending.
+        // enough for Partial. For example, with three changes and one applied, the state is
+        // Partial. With none applied, or no changes at all, the state is NotApplied.
         State = preview.IsFullyApplied
             ? ActionState.Applied
-            : preview.Changes.Any(c => c.AlreadyApplied) ? ActionState.PartiallyApplied : ActionState.Pending;
+            : preview.Changes.Any(c => c.AlreadyApplied) ? ActionState.Partial : ActionState.NotApplied;
     }
 
     /// <summary>
@@ -143,6 +143,9 @@ public sealed partial class ActionItemViewModel : ObservableObject
     /// Bindings are told to re-read "CanRevert" whenever the revert id is set or cleared.
     /// </summary>
     partial void OnRevertOperationIdChanged(long? value) => OnPropertyChanged("CanRevert");
+
+    /// <summary>True while the journal holds an operation of this action that can be reverted.</summary>
+    public bool CanRevert => RevertOperationId is not null;
 }
 
 /// <summary>
@@ -175,7 +178,7 @@ public sealed partial class StartupItemViewModel : ObservableObject
     public bool IsProtected => Entry.IsProtected;
 
     /// <summary>True for machine-wide entries.</summary>
-    public bool NeedsAdministrator => Entry.Privilege == PrivilegeLevel.Admin;
+    public bool NeedsAdministrator => Entry.Privilege == PrivilegeLevel.Administrator;
 
     public bool FileMissing => !Entry.FileExists;
 
@@ -193,18 +196,18 @@ public sealed partial class StartupItemViewModel : ObservableObject
     /// <summary>Who signed the commanded file, or why the origin counts as unverified.</summary>
     public string PublisherText => Entry.Signature switch
     {
-        SignatureStatus.Trusted => Loc.Instance.Format("Startup_SignedBy", Entry.Publisher ?? "?"),
+        SignatureStatus.Verified => Loc.Instance.Format("Startup_SignedBy", Entry.Publisher ?? "?"),
         SignatureStatus.Invalid => Loc.Instance.Format("Startup_SignatureInvalid", Entry.Publisher ?? "?"),
-        SignatureStatus.Unsigned => Entry.Publisher is null
+        SignatureStatus.NoEmbeddedSignature => Entry.Publisher is null
             ? Loc.Instance["Startup_NoSignature"]
             : Loc.Instance.Format("Startup_Unverified", Entry.Publisher),
         _ => Loc.Instance["Startup_NotChecked"],
     };
 
     /// <summary>
-    /// Only Trusted counts as verified, so Unsigned and the unchecked states do not.
+    /// Only Verified counts as verified, so NoEmbeddedSignature and the unchecked states do not.
     /// </summary>
-    public bool IsVerified => Entry.Signature == SignatureStatus.Trusted;
+    public bool IsVerified => Entry.Signature == SignatureStatus.Verified;
 
     /// <summary>
     /// Only Invalid is flagged, so a missing signature is not treated as a problem here.
@@ -224,4 +227,7 @@ public sealed partial class StartupItemViewModel : ObservableObject
     /// This mirrors the action card, and raises "CanRevert" whenever the revert id changes.
     /// </summary>
     partial void OnRevertOperationIdChanged(long? value) => OnPropertyChanged("CanRevert");
+
+    /// <summary>True while the journal holds a revertible toggle of this entry.</summary>
+    public bool CanRevert => RevertOperationId is not null;
 }

@@ -368,7 +368,7 @@ public sealed partial class DiscordViewModel : ObservableObject
         if (RevertOperationId is not { } opId) return;
         var op = _services.Journal?.Get(opId);
         if (op is null ||
-            !OperationFlows.ConfirmRevert(_services, _dialogs, opId, op.Title, includeAdminNote: true))
+            !OperationFlows.ConfirmRevert(_services, _dialogs, opId, op.Title, needsAdmin: true))
             return;
 
         await RunAsync(async ct =>

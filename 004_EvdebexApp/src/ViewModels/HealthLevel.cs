@@ -1,7 +1,6 @@
 /*
  * Defines four health severities, from good through info and warning to danger.
  */
-using Evdebex.Core.I18n;
 using Evdebex.SystemOps;
 
 namespace Evdebex.App.ViewModels;

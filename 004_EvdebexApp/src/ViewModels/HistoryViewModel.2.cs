@@ -216,7 +216,7 @@ public sealed partial class HistoryViewModel : PageViewModel
                 Loc.Instance["History_RevertSelected"],
                 Loc.Instance["Dialog_Cancel"],
                 DialogKind.Warning,
-                needsAdmin: item.NeedsAdministrator
+                Note: item.NeedsAdministrator
                     ? Loc.Instance["Confirm_AdminNote"]
                     : null)))
         {
@@ -233,7 +233,7 @@ public sealed partial class HistoryViewModel : PageViewModel
 
             // ConfirmConflicts is evaluated only for a Conflict outcome; agreeing repeats the
             // revert of the same Id with force set to true.
-            if (result.Outcome == RevertOutcome.Conflict
+            if (result.Outcome == RevertOutcome.ConflictsNeedConfirmation
                 && ConfirmConflicts(result.Conflicts))
             {
                 result = await Task.Run(
@@ -243,7 +243,7 @@ public sealed partial class HistoryViewModel : PageViewModel
 
             // A Conflict still present here means the user declined, or the forced attempt also
             // conflicted; in both cases ReportSingle is skipped.
-            if (result.Outcome != RevertOutcome.Conflict)
+            if (result.Outcome != RevertOutcome.ConflictsNeedConfirmation)
             {
                 ReportSingle(result);
             }
@@ -317,8 +317,8 @@ public sealed partial class HistoryViewModel : PageViewModel
                 Loc.Instance["History_RevertSince"],
                 Loc.Instance["Dialog_Cancel"],
                 DialogKind.Warning,
-                details: pending.Select(o => $"#{o.Id}  {o.Title}").ToList(),
-                needsAdmin: pending.Any(NeedsAdmin) ? Loc.Instance["Confirm_AdminNote"] : null)))
+                Details: pending.Select(o => $"#{o.Id}  {o.Title}").ToList(),
+                Note: pending.Any(NeedsAdmin) ? Loc.Instance["Confirm_AdminNote"] : null)))
         {
             return;
         }
@@ -333,7 +333,7 @@ public sealed partial class HistoryViewModel : PageViewModel
             // Only the last result is checked for a conflict. An empty list skips the question and
             // reports zero successes and zero problems.
             if (results.Count > 0
-                && results[^1] is { Outcome: RevertOutcome.Conflict } last
+                && results[^1] is { Outcome: RevertOutcome.ConflictsNeedConfirmation } last
                 && ConfirmConflicts(last.Conflicts))
             {
                 IReadOnlyList<RevertResult> forced = await Task.Run(
@@ -392,8 +392,8 @@ public sealed partial class HistoryViewModel : PageViewModel
                 Loc.Instance["History_Emergency"],
                 Loc.Instance["Dialog_Cancel"],
                 DialogKind.Danger,
-                details: pending.Select(o => $"#{o.Id}  {o.Title}").ToList(),
-                needsAdmin: pending.Any(NeedsAdmin) ? Loc.Instance["Confirm_AdminNote"] : null)))
+                Details: pending.Select(o => $"#{o.Id}  {o.Title}").ToList(),
+                Note: pending.Any(NeedsAdmin) ? Loc.Instance["Confirm_AdminNote"] : null)))
         {
             return;
         }
@@ -485,7 +485,7 @@ public sealed partial class HistoryViewModel : PageViewModel
                 Loc.Instance["History_Error"],
                 ex.Message,
                 Loc.Instance["Dialog_Ok"],
-                kind: DialogKind.Danger));
+                Kind: DialogKind.Danger));
         }
         finally
         {
@@ -519,7 +519,7 @@ public sealed partial class HistoryViewModel : PageViewModel
             Loc.Instance["Dialog_ForceRevert"],
             Loc.Instance["Dialog_Cancel"],
             DialogKind.Danger,
-            details: details));
+            Details: details));
     }
 
     /// <summary>Reports one revert outcome: status line, info dialog, or error with details.</summary>
@@ -532,7 +532,7 @@ public sealed partial class HistoryViewModel : PageViewModel
     {
         switch (result.Outcome)
         {
-            case RevertOutcome.Success:
+            case RevertOutcome.Reverted:
                 StatusMessage = Loc.Instance["Result_Reverted"];
                 break;
 
@@ -542,15 +542,15 @@ public sealed partial class HistoryViewModel : PageViewModel
                     Loc.Instance["Result_NotRevertible"]);
                 break;
 
-            // Covers every outcome other than Success and NotRevertible, Conflict included,
+            // Covers every outcome other than Reverted and NotRevertible, a conflict included,
             // although RevertSelectedAsync never passes one here.
             default:
                 _dialogs.Show(new DialogRequest(
                     Loc.Instance["Status_RevertFailed"],
                     Loc.Instance.Format("Result_RevertFailed", string.Empty).TrimEnd(),
                     Loc.Instance["Dialog_Ok"],
-                    kind: DialogKind.Danger,
-                    details: result.Errors));
+                    Kind: DialogKind.Danger,
+                    Details: result.Errors));
                 break;
         }
     }
@@ -560,8 +560,8 @@ public sealed partial class HistoryViewModel : PageViewModel
     {
         // For example, three successes and one conflict produce a message formatted with 3 and 1
         // and a dialog with one detail line; with no problems, only the status line is set.
-        int success = results.Count(r => r.Outcome == RevertOutcome.Success);
-        List<RevertResult> problems = results.Where(r => r.Outcome != RevertOutcome.Success).ToList();
+        int success = results.Count(r => r.Outcome == RevertOutcome.Reverted);
+        List<RevertResult> problems = results.Where(r => r.Outcome != RevertOutcome.Reverted).ToList();
 
         string message = Loc.Instance.Format("Result_Batch", success, problems.Count);
         if (problems.Count == 0)
@@ -576,12 +576,12 @@ public sealed partial class HistoryViewModel : PageViewModel
             title,
             message,
             Loc.Instance["Dialog_Ok"],
-            kind: DialogKind.Danger,
-            details: problems.Select(r =>
+            Kind: DialogKind.Danger,
+            Details: problems.Select(r =>
                 $"#{r.OperationId}: " +
                 (r.Errors.Count > 0
                     ? string.Join(" ", r.Errors)
-                    : Loc.Instance[r.Outcome == RevertOutcome.Conflict ? "Confirm_Conflict_Title" : "Status_RevertFailed"])).ToList()));
+                    : Loc.Instance[r.Outcome == RevertOutcome.ConflictsNeedConfirmation ? "Confirm_Conflict_Title" : "Status_RevertFailed"])).ToList()));
     }
 
     /// <summary>Shows an informational alertdialog with a single Dialog_Ok button.</summary>
@@ -589,7 +589,7 @@ public sealed partial class HistoryViewModel : PageViewModel
         title,
         body,
         Loc.Instance["Dialog_Ok"],
-        kind: DialogKind.Info));
+        Kind: DialogKind.Info));
 
     /// <summary>
     /// Re-reads the most recent operations from the journal and rebuilds

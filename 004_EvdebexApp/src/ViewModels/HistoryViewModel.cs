@@ -46,7 +46,7 @@ public sealed class OperationItemViewModel
     public string StatusKind => Record.Status switch
     {
         OperationStatus.Completed or OperationStatus.Reverted => "Good",
-        OperationStatus.PartiallyReverted or OperationStatus.Cancelled => "Neutral",
+        OperationStatus.RevertFailed => "Neutral",
         _ => "Attention"
     };
 

@@ -2,17 +2,12 @@
  * Declares what the shell host exposes: the current settings, the executable's path, a way to
  * change settings, and a full exit.
  */
-using Evdebex.App.Pages.Drivers;
-using Evdebex.App.Pages.Toolbox;
 using Evdebex.App.Services;
-using Evdebex.App.Views.Windows;
 using Evdebex.Backup;
 using Evdebex.Core.Diagnostics;
-using Evdebex.Core.I18n;
 using Evdebex.Core.Settings;
 using Evdebex.Hardware;
 using Evdebex.Optimization;
-using Evdebex.Optimization.Gaming;
 using Evdebex.Security;
 using Evdebex.SystemOps;
 
@@ -23,8 +18,9 @@ public interface IShellHost
     AppSettings Settings { get; }
     string ExecutablePath { get; }
     /// <summary>
-    /// Takes the edit as a callback that is applied to AppSettings.
+    /// Takes the edit as a callback that is applied to AppSettings; returns an error text, or null
+    /// on success.
     /// </summary>
-    string UpdateSettings(Action<AppSettings> change);
+    string? UpdateSettings(Action<AppSettings> change);
     void ExitCompletely();
 }

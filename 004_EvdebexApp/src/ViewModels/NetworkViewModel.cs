@@ -584,7 +584,7 @@ public sealed partial class NetworkViewModel : PageViewModel
         OperationRecord? op = _services.Journal?.Get(opId);
         // Confirmation happens before RunAsync, so the busy flag is not set while the dialog is
         // open.
-        if (op == null || !OperationFlows.ConfirmRevert(_services, _dialogs, opId, op.Title, dangerous: true))
+        if (op == null || !OperationFlows.ConfirmRevert(_services, _dialogs, opId, op.Title, needsAdmin: true))
         {
             return;
         }
@@ -783,8 +783,8 @@ public sealed partial class NetworkViewModel : PageViewModel
                 return;
             }
 
-            // Passes dangerous: false, while the revert path passes true.
-            RunResult result = await OperationFlows.ApplyWithRestorePointFallbackAsync(runner, _dialogs, action, title, dangerous: false, ct).ConfigureAwait(true);
+            // Passes useRp: false, so no restore point is made for a DNS change.
+            RunResult result = await OperationFlows.ApplyWithRestorePointFallbackAsync(runner, _dialogs, action, title, useRp: false, ct).ConfigureAwait(true);
             string? toast = OperationFlows.ReportApply(_dialogs, title, false, result);
             if (toast != null)
             {

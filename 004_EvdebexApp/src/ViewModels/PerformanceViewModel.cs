@@ -213,7 +213,7 @@ public sealed partial class PerformanceViewModel : PageViewModel
                 var result = await ApplyWithRestorePointFallbackAsync(runner, item.Action, item.Title, itemRp, ct);
                 // A cancelled restore point does not count as done, so the next risky item asks
                 // for one again.
-                rpDone |= itemRp && result.Outcome != RunOutcome.RestorePointCancelled;
+                rpDone |= itemRp && result.Outcome != RunOutcome.RestorePointFailed;
                 await RefreshItemAsync(item, ct);
                 // Applied items are counted, and denied elevation is reported as its own failure.
                 // Items already applied count neither as success nor as failure.
@@ -223,10 +223,10 @@ public sealed partial class PerformanceViewModel : PageViewModel
                         ok++;
                         restart |= item.Action.RequiresRestart;
                         break;
-                    case RunOutcome.Cancelled:
+                    case RunOutcome.ElevationDenied:
                         failures.Add($"{item.Title}: {Loc.Instance["Perf_ElevationDenied"]}");
                         break;
-                    case RunOutcome.AlreadyApplied:
+                    case RunOutcome.NothingToDo:
                         break;
                     default:
                         failures.Add($"{item.Title}: {OperationFlows.DescribeFailure(result)}");
@@ -235,7 +235,7 @@ public sealed partial class PerformanceViewModel : PageViewModel
 
                 // When a restore point is required but could not be made, the rest of the batch is
                 // abandoned. Items not yet reached are not listed in the result.
-                if (result.Outcome == RunOutcome.RestorePointRequired) break;
+                if (result.Outcome == RunOutcome.RestorePointFailed) break;
             }
 
             var message = Loc.Instance.Format("Perf_BatchResult", ok, failures.Count);
@@ -318,7 +318,7 @@ public sealed partial class PerformanceViewModel : PageViewModel
 
     /// <summary>A restore point is wanted only when the setting is on and the action carries a risk.</summary>
     private bool WantsRestorePoint(IOptimizationAction action)
-        => _host.Settings.RestorePointForRiskyChanges && action.Risk != ActionRisk.None;
+        => _host.Settings.RestorePointForRiskyChanges && action.Risk != RiskLevel.Low;
 
     /// <summary>
     /// Assembles the single-item confirmation. The warning style is used for risky items, and notes
@@ -533,12 +533,12 @@ public sealed partial class PerformanceViewModel : PageViewModel
         // `StartupItems`.
         if (SelectedTab != PerformanceTab.Startup)
         {
-            // Any tab other than Gaming or Advanced maps to the System category.
+            // Any tab other than Gaming or Advanced maps to the Quick category.
             var category = SelectedTab switch
             {
                 PerformanceTab.Gaming => OptimizationCategory.Gaming,
                 PerformanceTab.Advanced => OptimizationCategory.Advanced,
-                _ => OptimizationCategory.System
+                _ => OptimizationCategory.Quick
             };
             foreach (var item in _items.Where(i => i.Action.Category == category)) VisibleActions.Add(item);
         }
@@ -559,7 +559,7 @@ public sealed partial class PerformanceViewModel : PageViewModel
         {
             PerformanceTab.Gaming => OptimizationCategory.Gaming,
             PerformanceTab.Advanced => OptimizationCategory.Advanced,
-            _ => OptimizationCategory.System
+            _ => OptimizationCategory.Quick
         };
         // Counts actions of this tab's category that were skipped as not applicable to the
         // profile. For example, two skipped Gaming actions yield the "Perf_Hidden" text formatted

@@ -59,5 +59,5 @@ public sealed class RepairResultViewModel
         ? Loc.Instance.Format("Rep_RestorePoint_" + p.Outcome, p.Message ?? string.Empty)
         : null;
 
-    public bool IsSfc => S.Kind is RepairKind.VerifySystemFiles or RepairKind.RepairSystemFiles;
+    public bool IsSfc => S.Kind is RepairKind.SfcVerifyOnly or RepairKind.SfcScanNow;
 }

@@ -39,7 +39,7 @@ public sealed class RepairToolOption : ObservableObject
     /// </summary>
     public bool ReadOnly => !ModifiesSystem;
 
-    public bool UsesInternet => Kind == RepairKind.RestoreHealth;
+    public bool UsesInternet => Kind == RepairKind.DismRestoreHealth;
 
     public IRelayCommand RunCommand => _owner.RunCommand;
 

@@ -146,7 +146,7 @@ public sealed partial class SettingsViewModel : PageViewModel
     public string? AvailableDetails => _available is null
         ? null
         : Loc.Instance.Format("Upd_AvailableDetails",
-            Units.Bytes(_available.SetupSize, digits: 1),
+            Units.Bytes(_available.SetupSize, decimals: 1),
             _available.Published.ToLocalTime().ToString("d", Loc.Instance.Culture));
 
     /// <summary>
@@ -225,7 +225,7 @@ public sealed partial class SettingsViewModel : PageViewModel
             Loc.Instance.Format("Upd_ConfirmBody",
                 _updater.CurrentVersion.ToString(3),
                 manifest.Version,
-                Units.Bytes(manifest.SetupSize, digits: 1)),
+                Units.Bytes(manifest.SetupSize, decimals: 1)),
             Loc.Instance["Upd_ConfirmPrimary"],
             Loc.Instance["Dialog_Cancel"],
             DialogKind.Info,

@@ -83,14 +83,14 @@ public sealed partial class ToolsViewModel : PageViewModel, IDisposable
 
         DismTools =
         [
-            new RepairToolOption(RepairKind.CheckHealth, this),
-            new RepairToolOption(RepairKind.ScanHealth, this),
-            new RepairToolOption(RepairKind.RestoreHealth, this)
+            new RepairToolOption(RepairKind.DismCheckHealth, this),
+            new RepairToolOption(RepairKind.DismScanHealth, this),
+            new RepairToolOption(RepairKind.DismRestoreHealth, this)
         ];
         SfcTools =
         [
-            new RepairToolOption(RepairKind.VerifySystemFiles, this),
-            new RepairToolOption(RepairKind.RepairSystemFiles, this)
+            new RepairToolOption(RepairKind.SfcVerifyOnly, this),
+            new RepairToolOption(RepairKind.SfcScanNow, this)
         ];
     }
 
@@ -122,6 +122,8 @@ public sealed partial class ToolsViewModel : PageViewModel, IDisposable
         OnPropertyChanged(nameof(CanCancelRunning));
         OnPropertyChanged(nameof(RunningNote));
     }
+
+    public bool HasPercent => Percent is not null;
 
     partial void OnPercentChanged(double? value)
     {
@@ -175,7 +177,7 @@ public sealed partial class ToolsViewModel : PageViewModel, IDisposable
             {
                 StatusMessage = Loc.Instance["Rep_ElevationDenied"];
             }
-            else if (run.Status.State == RepairState.NotStarted)
+            else if (run.Status.State == RepairState.Idle)
             {
                 StatusMessage = Loc.Instance["Rep_NotStarted"];
             }
@@ -239,8 +241,8 @@ public sealed partial class ToolsViewModel : PageViewModel, IDisposable
     /// </summary>
     private bool Confirm(RepairKind kind)
     {
-        // Keys are formed by appending the kind's name, so ScanHealth reads Rep_Info_ScanHealth
-        // and Rep_Dur_ScanHealth.
+        // Keys are formed by appending the kind's name, so DismScanHealth reads
+        // Rep_Info_DismScanHealth and Rep_Dur_DismScanHealth.
         List<string> info =
         [
             Loc.Instance["Rep_Info_" + kind],
@@ -250,7 +252,7 @@ public sealed partial class ToolsViewModel : PageViewModel, IDisposable
             Loc.Instance[RepairKindInfo.CanCancel(kind) ? "Rep_InfoCancelDism" : "Rep_InfoCancelSfc"]
         ];
 
-        if (kind == RepairKind.RestoreHealth)
+        if (kind == RepairKind.DismRestoreHealth)
             info.Add(Loc.Instance["Rep_InfoInternet"]);
         // Only kinds that change the system get the restore-point and keep-the-computer-on lines.
         if (RepairKindInfo.ModifiesSystem(kind))
