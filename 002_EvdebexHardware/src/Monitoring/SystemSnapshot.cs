@@ -12,7 +12,7 @@ public sealed record GpuSample(
     ulong DedicatedTotalBytes,
     double? TemperatureC);
 
-public sealed record VolumeSample(string Name, string Label, ulong TotalBytes, ulong FreeBytes)
+public sealed record VolumeSample(string Name, string? Label, ulong TotalBytes, ulong FreeBytes)
 {
     /// <summary>
     /// A zero total yields 0 instead of dividing by zero; otherwise 200 total and 50 free give
