@@ -251,9 +251,9 @@ public static partial class StartupScanner
         {
         }
         // Every other nonzero verdict, and a zero verdict with no subject, is reported as
-        // Unverified. The publisher is the version-info company name when present, otherwise the
+        // Invalid. The publisher is the version-info company name when present, otherwise the
         // certificate subject.
-        return (result == TrustENoSignature ? SignatureStatus.NoSignature : SignatureStatus.Unverified, string.IsNullOrWhiteSpace(product) ? subject : product);
+        return (result == TrustENoSignature ? SignatureStatus.NoEmbeddedSignature : SignatureStatus.Invalid, string.IsNullOrWhiteSpace(product) ? subject : product);
     }
 
     /// <summary>
