@@ -13,25 +13,6 @@ using System.Security.Authentication;
 
 namespace Evdebex.Network.Discord;
 
-/// <summary>Bir Discord esas sisteminin erişim sınaması sonucu.</summary>
-public enum DiscordCheckStatus
-{
-    /// <summary>Ev sahibi adı çözümlenemedi.</summary>
-    DnsFailed,
-
-    /// <summary>TCP bağlantısı kurulamadı.</summary>
-    ConnectFailed,
-
-    /// <summary>TLS devralması DPI sistemi tarafından kesildi.</summary>
-    TlsBlocked,
-
-    /// <summary>Sertifika doğrulanamadı.</summary>
-    CertificateInvalid,
-
-    /// <summary>Bağlantı ve TLS devralması başarılı.</summary>
-    Ok,
-}
-
 /// <summary>Discord erişim sınaması tipi.</summary>
 public sealed record DiscordCheck(
     string Host,
@@ -69,7 +50,7 @@ public static class DiscordProbe
         {
             // Only SocketException is caught here, so cancellation by the caller propagates out of
             // CheckAsync.
-            resolved = await Dns.GetHostAddressesAsync(host,
+            resolved = await System.Net.Dns.GetHostAddressesAsync(host,
                 AddressFamily.InterNetwork, ct).ConfigureAwait(false);
         }
         catch (SocketException ex)

@@ -23,7 +23,7 @@ namespace Evdebex.Network.Dns;
 /// <summary>
 /// Change-system <see cref="IChangeHandler"/>'i: DNS sunucu listelerini yedekler,
 /// uygular ve geri yükler. Hedefler <see cref="DnsTargets"/> biçimindendir
-/// (<c>{adapter-guid}:4</c>, <c>:6</c>). Durum yalnızca sunucu listesidir.
+/// (<c>{adapter-guid}|v4</c>, <c>|v6</c>). Durum yalnızca sunucu listesidir.
 ///
 /// <para>
 /// Okuma ve yazmadan önce Windows derlemesi ve bağdaştırıcının varlığı
