@@ -111,7 +111,7 @@ public sealed class ServiceStartupAction(
 /// exact prior scheme is restored rather than a hardcoded one - a scheme another
 /// tool created is not silently replaced by "High performance".
 /// </summary>
-public sealed class PowerPlanAction(string name, OptimizationCategory category, Guid scheme) : CatalogAction(name, category, RiskLevel.Safe, requiresRestart: false)
+public sealed class PowerPlanAction(string name, OptimizationCategory category, Guid scheme) : CatalogAction(name, category, RiskLevel.Low, requiresRestart: false)
 {
     public Guid Scheme { get; } = scheme;
 
@@ -161,7 +161,7 @@ public sealed class DiscordAccessAction : IOptimizationAction
     public string SideEffectsKey => "Dpi_ActionSide";
     public OptimizationCategory Category => OptimizationCategory.Network;
 
-    public RiskLevel Risk => RiskLevel.Recommended;
+    public RiskLevel Risk => RiskLevel.Low;
 
     public bool RequiresRestart => false;
 

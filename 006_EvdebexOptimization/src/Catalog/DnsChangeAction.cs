@@ -40,8 +40,8 @@ public sealed class DnsChangeAction : IOptimizationAction
 
     // Changing the resolver changes every name lookup afterwards, and the captured
     // value restores exactly what was there - including "automatic". Nothing is
-    // deleted or replaced without that capture, so this stays at Safe.
-    public RiskLevel Risk => RiskLevel.Safe;
+    // deleted or replaced without that capture, so this stays at Low.
+    public RiskLevel Risk => RiskLevel.Low;
 
     public bool RequiresRestart => false;
 

@@ -44,22 +44,22 @@ public static class PerformanceCatalog
     public static IReadOnlyList<CatalogAction> All { get; } =
     [
         // ===== Performans =====
-        Tweak("StartupDelay", OptimizationCategory.Performance, RiskLevel.None, false, null,
+        Tweak("StartupDelay", OptimizationCategory.Quick, RiskLevel.Low, false, null,
             (@"HKCU\Software\Microsoft\Windows\CurrentVersion\Explorer\Serialize|StartupDelayInMSec",
                 RegistryValueState.DWord(0))),
 
-        Tweak("Transparency", OptimizationCategory.Performance, RiskLevel.None, false, null,
+        Tweak("Transparency", OptimizationCategory.Quick, RiskLevel.Low, false, null,
             (@"HKCU\Software\Microsoft\Windows\CurrentVersion\Themes\Personalize|EnableTransparency",
                 RegistryValueState.DWord(0))),
 
-        Tweak("Animations", OptimizationCategory.Performance, RiskLevel.None, false, null,
+        Tweak("Animations", OptimizationCategory.Quick, RiskLevel.Low, false, null,
             (@"HKCU\Control Panel\Desktop\WindowMetrics|MinAnimate", RegistryValueState.Text("0")),
             (ExplorerAdvanced + "TaskbarAnimations", RegistryValueState.DWord(0))),
 
-        Tweak("MenuDelay", OptimizationCategory.Performance, RiskLevel.None, false, null,
+        Tweak("MenuDelay", OptimizationCategory.Quick, RiskLevel.Low, false, null,
             (@"HKCU\Control Panel\Desktop|MenuShowDelay", RegistryValueState.Text("100"))),
 
-        Tweak("BackgroundApps", OptimizationCategory.Performance, RiskLevel.None, false,
+        Tweak("BackgroundApps", OptimizationCategory.Quick, RiskLevel.Low, false,
             p => !p.IsWindows11,
             (@"HKCU\Software\Microsoft\Windows\CurrentVersion\BackgroundAccessApplications|GlobalUserDisabled",
                 RegistryValueState.DWord(1)),
@@ -67,73 +67,73 @@ public static class PerformanceCatalog
                 RegistryValueState.DWord(0))),
 
         // ===== Game mode =====
-        Tweak("GameMode", OptimizationCategory.GameMode, RiskLevel.None, false, null,
+        Tweak("GameMode", OptimizationCategory.Gaming, RiskLevel.Low, false, null,
             (@"HKCU\Software\Microsoft\GameBar|AutoGameModeEnabled", RegistryValueState.DWord(1)),
             (@"HKCU\Software\Microsoft\GameBar|AllowAutoGameMode", RegistryValueState.DWord(1))),
 
-        Tweak("GameDvr", OptimizationCategory.GameMode, RiskLevel.None, false, null,
+        Tweak("GameDvr", OptimizationCategory.Gaming, RiskLevel.Low, false, null,
             (@"HKCU\System\GameConfigStore|GameDVR_Enabled", RegistryValueState.DWord(0)),
             (@"HKCU\Software\Microsoft\Windows\CurrentVersion\GameDVR|AppCaptureEnabled",
                 RegistryValueState.DWord(0))),
 
-        Tweak("MouseAccel", OptimizationCategory.GameMode, RiskLevel.None, false, null,
+        Tweak("MouseAccel", OptimizationCategory.Gaming, RiskLevel.Low, false, null,
             (@"HKCU\Control Panel\Mouse|MouseSpeed", RegistryValueState.Text("0")),
             (@"HKCU\Control Panel\Mouse|MouseThreshold1", RegistryValueState.Text("0")),
             (@"HKCU\Control Panel\Mouse|MouseThreshold2", RegistryValueState.Text("0"))),
 
-        new PowerPlanAction("HighPerformancePlan", OptimizationCategory.GameMode,
+        new PowerPlanAction("HighPerformancePlan", OptimizationCategory.Gaming,
             PowerSchemeHandler.HighPerformance),
 
-        new RegistryTweakAction("HardwareScheduling", OptimizationCategory.GameMode,
-            RiskLevel.LowRisk, true,
+        new RegistryTweakAction("HardwareScheduling", OptimizationCategory.Gaming,
+            RiskLevel.Medium, true,
             p => p.HardwareSchedulingSupported && p.WindowsBuild >= 19041,
             (@"HKLM\SYSTEM\CurrentControlSet\Control\GraphicsDrivers|HwSchMode",
-                RegistryValueState.DWord(2), PrivilegeLevel.Admin)),
+                RegistryValueState.DWord(2), PrivilegeLevel.Administrator)),
 
         // ===== Privacy =====
-        Tweak("AdvertisingId", OptimizationCategory.Privacy, RiskLevel.None, false, null,
+        Tweak("AdvertisingId", OptimizationCategory.Advanced, RiskLevel.Low, false, null,
             (@"HKCU\Software\Microsoft\Windows\CurrentVersion\AdvertisingInfo|Enabled",
                 RegistryValueState.DWord(0))),
 
-        Tweak("StartSuggestions", OptimizationCategory.Privacy, RiskLevel.None, false, null,
+        Tweak("StartSuggestions", OptimizationCategory.Advanced, RiskLevel.Low, false, null,
             (Cdm + "SystemPaneSuggestionsEnabled", RegistryValueState.DWord(0)),
             (Cdm + "SubscribedContent-338388Enabled", RegistryValueState.DWord(0))),
 
-        Tweak("LockScreenTips", OptimizationCategory.Privacy, RiskLevel.None, false, null,
+        Tweak("LockScreenTips", OptimizationCategory.Advanced, RiskLevel.Low, false, null,
             (Cdm + "RotatingLockScreenOverlayEnabled", RegistryValueState.DWord(0)),
             (Cdm + "SubscribedContent-338387Enabled", RegistryValueState.DWord(0))),
 
-        Tweak("SettingsSuggestions", OptimizationCategory.Privacy, RiskLevel.None, false, null,
+        Tweak("SettingsSuggestions", OptimizationCategory.Advanced, RiskLevel.Low, false, null,
             (Cdm + "SubscribedContent-338393Enabled", RegistryValueState.DWord(0)),
             (Cdm + "SubscribedContent-353694Enabled", RegistryValueState.DWord(0)),
             (Cdm + "SubscribedContent-353696Enabled", RegistryValueState.DWord(0))),
 
-        Tweak("TipsNotifications", OptimizationCategory.Privacy, RiskLevel.None, false, null,
+        Tweak("TipsNotifications", OptimizationCategory.Advanced, RiskLevel.Low, false, null,
             (Cdm + "SubscribedContent-338389Enabled", RegistryValueState.DWord(0)),
             (Cdm + "SubscribedContent-310093Enabled", RegistryValueState.DWord(0)),
             (Cdm + "SoftLandingEnabled", RegistryValueState.DWord(0))),
 
-        Tweak("SilentAppInstall", OptimizationCategory.Privacy, RiskLevel.None, false, null,
+        Tweak("SilentAppInstall", OptimizationCategory.Advanced, RiskLevel.Low, false, null,
             (Cdm + "SilentInstalledAppsEnabled", RegistryValueState.DWord(0))),
 
-        Tweak("ExplorerAds", OptimizationCategory.Privacy, RiskLevel.None, false, null,
+        Tweak("ExplorerAds", OptimizationCategory.Advanced, RiskLevel.Low, false, null,
             (ExplorerAdvanced + "ShowSyncProviderNotifications", RegistryValueState.DWord(0))),
 
-        Tweak("TailoredExperiences", OptimizationCategory.Privacy, RiskLevel.None, false, null,
+        Tweak("TailoredExperiences", OptimizationCategory.Advanced, RiskLevel.Low, false, null,
             (@"HKCU\Software\Microsoft\Windows\CurrentVersion\Privacy|TailoredExperiencesWithDiagnosticDataEnabled",
                 RegistryValueState.DWord(0))),
 
-        Tweak("FeedbackPrompts", OptimizationCategory.Privacy, RiskLevel.None, false, null,
+        Tweak("FeedbackPrompts", OptimizationCategory.Advanced, RiskLevel.Low, false, null,
             (@"HKCU\Software\Microsoft\Siuf\Rules|NumberOfSIUFInPeriod", RegistryValueState.DWord(0))),
 
-        new ServiceStartupAction("TelemetryServices", OptimizationCategory.Privacy,
-            RiskLevel.LowRisk, new[]
+        new ServiceStartupAction("TelemetryServices", OptimizationCategory.Advanced,
+            RiskLevel.Medium, new[]
             {
                 ("DiagTrack", ServiceStartMode.Disabled),
                 ("dmwappushservice", ServiceStartMode.Disabled),
             }),
 
-        new ServiceStartupAction("MapsBroker", OptimizationCategory.Privacy, RiskLevel.None,
+        new ServiceStartupAction("MapsBroker", OptimizationCategory.Advanced, RiskLevel.Low,
             new[] { ("MapsBroker", ServiceStartMode.Manual) }),
     ];
 

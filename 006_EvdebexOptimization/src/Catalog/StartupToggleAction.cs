@@ -34,8 +34,8 @@ public sealed class StartupToggleAction(StartupEntry entry, bool enable) : IOpti
     public string TitleKey => Enable ? "Startup_EnableTitle" : "Startup_DisableTitle";
     public string DescriptionKey => Enable ? "Startup_EnableDesc" : "Startup_DisableDesc";
     public string SideEffectsKey => Enable ? "Startup_EnableSide" : "Startup_DisableSide";
-    public OptimizationCategory Category => OptimizationCategory.Privacy;
-    public RiskLevel Risk => RiskLevel.None;
+    public OptimizationCategory Category => OptimizationCategory.Advanced;
+    public RiskLevel Risk => RiskLevel.Low;
     public bool RequiresRestart => false;
 
     public bool IsApplicable(SystemProfile profile) => !Entry.IsProtected;

@@ -103,7 +103,7 @@ public sealed class OperationRunner
             // is reported apart from a plain backup failure.
             AppLog.Warn($"Yedek alınamadı ({action.Id}).", ex);
             return new RunResult(
-                ex.ElevationDenied ? RunOutcome.ElevationCancelled : RunOutcome.BackupFailed, null, ex.Message);
+                ex.ElevationDenied ? RunOutcome.ElevationDenied : RunOutcome.BackupFailed, null, ex.Message);
         }
 
         // Every target already matches, so no journal entry or restore point is created.
@@ -139,9 +139,10 @@ public sealed class OperationRunner
             op.RestorePointSequence = restorePoint.SequenceNumber;
             op.RestorePointMessage = restorePoint.Message;
 
-            // Only Failed and Rejected stop the run; any other outcome goes on to writing, and
-            // this record closes as Failed with nothing applied.
-            if (restorePoint.Outcome is RestorePointOutcome.Failed or RestorePointOutcome.Rejected)
+            // Failed and ElevationDenied mean no point was made at the system's or the user's
+            // refusal, so the run stops and this record closes as Failed with nothing applied;
+            // Created and Skipped (Windows made no new point) go on to writing.
+            if (restorePoint.Outcome is RestorePointOutcome.Failed or RestorePointOutcome.ElevationDenied)
             {
                 op.Status = OperationStatus.Failed;
                 op.Error = "Geri yükleme noktası oluşturulamadığı için işlem yapılmadı.";
@@ -185,7 +186,7 @@ public sealed class OperationRunner
 
         if (failure is null)
         {
-            op.Status = OperationStatus.Succeeded;
+            op.Status = OperationStatus.Applied;
             op.FinishedUtc = DateTime.UtcNow;
             _journal.Complete(op);
             AppLog.Info($"Uygulandı: #{op.Id} {action.Id}");
@@ -223,10 +224,10 @@ public sealed class OperationRunner
             op.Status = OperationStatus.Failed;
             _journal.Complete(op);
             AppLog.Warn($"Başarısız, geri alındı: #{op.Id} {action.Id}: {failure}");
-            // ElevationCancelled only when the elevation refusal hit the first change, so nothing
-            // was written; every other failure reports RolledBack.
+            // ElevationDenied only when the elevation refusal hit the first change, so nothing
+            // was written; every other failure reports FailedRolledBack.
             return new RunResult(
-                elevationDenied && applied.Count == 0 ? RunOutcome.ElevationCancelled : RunOutcome.RolledBack,
+                elevationDenied && applied.Count == 0 ? RunOutcome.ElevationDenied : RunOutcome.FailedRolledBack,
                 op,
                 failure,
                 restorePoint);
@@ -234,7 +235,7 @@ public sealed class OperationRunner
 
         // At least one target may still hold its new value; the revert errors are kept on the
         // record and joined line by line with the original failure in the message.
-        op.Status = OperationStatus.NeedsAttention;
+        op.Status = OperationStatus.FailedNeedsAttention;
         op.RevertError = string.Join(Environment.NewLine, rollbackErrors);
         _journal.Complete(op);
         AppLog.Error($"Başarısız ve geri alınamadı: #{op.Id} {action.Id}: {failure} / {op.RevertError}");
