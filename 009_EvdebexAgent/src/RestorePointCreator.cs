@@ -1,6 +1,6 @@
 /*
  * Runs WMI's SystemRestore.CreateRestorePoint on a thread-pool thread and turns the outcome into a
- * RestorePointResult of Created, NotCreated or Failed. Create reads the highest existing sequence
+ * RestorePointResult of Created, Skipped or Failed. Create reads the highest existing sequence
  * number through LatestSequence, invokes the method, and on a zero status reads the highest
  * sequence again, so only a rise counts as a new point. Explain maps non-zero statuses to
  * user-facing messages. WMI, COM and access exceptions become Failed results instead of
@@ -17,7 +17,7 @@ namespace Evdebex.Agent;
 /// <c>SystemRestore.CreateRestorePoint</c>.
 ///
 /// A non-zero return status is a failure. A zero status that leaves no new point behind is reported as
-/// "not created" rather than as a failure. <see cref="LatestSequence"/> is read before and after the
+/// skipped rather than as a failure. <see cref="LatestSequence"/> is read before and after the
 /// call to tell the two apart, because Windows limits how often restore points can be made.
 /// </summary>
 public static class RestorePointCreator
@@ -56,16 +56,16 @@ public static class RestorePointCreator
             }
             long? after = LatestSequence();
             // Example: before 7 and after 8 gives Created with 8, while before 7 and after 7 falls
-            // through to NotCreated. With before null, meaning there were no points, any point
+            // through to Skipped. With before null, meaning there were no points, any point
             // found afterwards counts as Created.
             if (after is { } created && (before is null || created > before))
             {
-                return new RestorePointResult(RestorePointOutcome.Created, created, Reason: null);
+                return new RestorePointResult(RestorePointOutcome.Created, created, Message: null);
             }
-            // NotCreated carries the previous highest sequence, which is null when the machine had
+            // Skipped carries the previous highest sequence, which is null when the machine had
             // no restore points.
             return new RestorePointResult(
-                RestorePointOutcome.NotCreated,
+                RestorePointOutcome.Skipped,
                 before,
                 "Windows yeni nokta oluşturmadı. Büyük olasılıkla son 24 saat içinde zaten bir geri yükleme noktası var (Windows sınırı)."            );
         }
