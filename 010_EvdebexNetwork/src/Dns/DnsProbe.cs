@@ -45,9 +45,9 @@ public static partial class DnsProbe
 
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         cts.CancelAfter(Timeout);
-        using var udp = new UdpClient(server.AddressFamily);
         try
         {
+            using var udp = new UdpClient(server.AddressFamily);
             var watch = Stopwatch.StartNew();
             await udp.SendAsync(query, endpoint, cts.Token).ConfigureAwait(false);
             while (true)
