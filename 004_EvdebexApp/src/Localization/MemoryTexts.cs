@@ -33,14 +33,14 @@ public static class MemoryTexts
         // arm, or it would catch them. Failed and any unlisted outcome fall to the last arm.
         return step.Outcome switch
         {
-            MemoryStepOutcome.Ok when step.Area == MemoryAreas.ProcessWorkingSets =>
+            MemoryStepOutcome.Succeeded when step.Area == MemoryAreas.ProcessWorkingSets =>
                 Loc.Instance.Format("Mem_Step_Processes", step.Processed, step.Protected, step.Denied),
-            MemoryStepOutcome.Ok when step.Area == MemoryAreas.DiskCache =>
+            MemoryStepOutcome.Succeeded when step.Area == MemoryAreas.ModifiedFileCache =>
                 Loc.Instance.Format("Mem_Step_Volumes", step.Processed),
-            MemoryStepOutcome.Ok => Loc.Instance["Mem_Step_Ok"],
+            MemoryStepOutcome.Succeeded => Loc.Instance["Mem_Step_Ok"],
             MemoryStepOutcome.Partial => Loc.Instance.Format("Mem_Step_Partial", step.Processed, step.Denied, Error(step)),
-            MemoryStepOutcome.NotPrivileged => Loc.Instance["Mem_Step_NeedsAdmin"],
-            MemoryStepOutcome.Unsupported => Loc.Instance["Mem_Step_NotSupported"],
+            MemoryStepOutcome.NeedsAdministrator => Loc.Instance["Mem_Step_NeedsAdmin"],
+            MemoryStepOutcome.NotSupported => Loc.Instance["Mem_Step_NotSupported"],
             _ => Loc.Instance.Format("Mem_Step_Failed", Error(step)),
         };
     }
@@ -50,7 +50,7 @@ public static class MemoryTexts
     /// </summary>
     public static string StepKind(MemoryStepResult step) => step.Outcome switch
     {
-        MemoryStepOutcome.Ok => "Good",
+        MemoryStepOutcome.Succeeded => "Good",
         MemoryStepOutcome.Partial => "Attention",
         MemoryStepOutcome.Failed => "Danger",
         _ => "Neutral",

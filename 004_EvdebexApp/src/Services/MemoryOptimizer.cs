@@ -167,7 +167,7 @@ public sealed class MemoryOptimizer : IShutdownParticipant, IDisposable
             }
             else
             {
-                report = await Task.Run(() => MemoryCleaner.Clean(areas), cancellationToken).ConfigureAwait(false);
+                report = await Task.Run(() => MemoryCleaner.Clean(areas) with { Elevated = Environment.IsPrivilegedProcess }, cancellationToken).ConfigureAwait(false);
             }
 
             // Sayaçlar iç döngü sonrasında güncellenebilir; ölçümden önce kısa bir oturma zamanı ver.
@@ -298,7 +298,7 @@ public sealed class MemoryOptimizer : IShutdownParticipant, IDisposable
                 {
                     // Automatic runs clean only the working set; passing the loop token means
                     // cancelling the loop also aborts an in-flight cleanup.
-                    outcome = await CleanAsync(MemoryAreas.WorkingSet, MemoryCleanSource.Automatic, ct).ConfigureAwait(false);
+                    outcome = await CleanAsync(MemoryAreas.ProcessWorkingSets, MemoryCleanSource.Automatic, ct).ConfigureAwait(false);
                 }
                 catch (ChangeException ex)
                 {
@@ -347,7 +347,7 @@ public sealed class MemoryOptimizer : IShutdownParticipant, IDisposable
         }
 
         // The summary row's privilege follows whether the report says the cleanup ran elevated.
-        var privilege = outcome.Report.Elevated ? PrivilegeLevel.Administrator : PrivilegeLevel.Standard;
+        var privilege = outcome.Report.Elevated ? PrivilegeLevel.Administrator : PrivilegeLevel.User;
         // Rows use the journal's desired/actual shape: the summary pairs the before snapshot with
         // the after snapshot, and each step pairs the fixed selected text with its result.
         var geometry = new List<(ChangeTarget Target, string Desired, string Actual)>
@@ -363,7 +363,7 @@ public sealed class MemoryOptimizer : IShutdownParticipant, IDisposable
             geometry.Add((new ChangeTarget(
                 "memory",
                 step.Area.ToString(),
-                requiresAdmin ? PrivilegeLevel.Administrator : PrivilegeLevel.Standard),
+                requiresAdmin ? PrivilegeLevel.Administrator : PrivilegeLevel.User),
                 Loc.Instance["Mem_RowSelected"],
                 MemoryTexts.Step(step)));
         }
@@ -371,7 +371,7 @@ public sealed class MemoryOptimizer : IShutdownParticipant, IDisposable
         // Each step that is not Completed adds one "area: result" line; when there are none, null
         // is passed as the error text.
         var failures = outcome.Report.Steps
-            .Where(s => s.Outcome != MemoryStepOutcome.Completed)
+            .Where(s => s.Outcome != MemoryStepOutcome.Succeeded)
             .Select(s => $"{MemoryTexts.AreaTitle(s.Area)}: {MemoryTexts.Step(s)}")
             .ToList();
 

@@ -4,8 +4,8 @@
  * with derived figures. RecoveredBytes is the drop in used memory: 6 GB used before and 5 GB after
  * gives 1 GB. It is 0 when a reading is missing or usage did not fall, which also keeps the
  * unsigned subtraction from wrapping. FreeChangeBytes needs both free readings, and Status maps a
- * fully successful report to Applied, a partly successful one to PartialFailure and otherwise
- * Failed.
+ * fully successful report to Completed, a partly successful one to CompletedWithErrors and
+ * otherwise Failed.
  */
 using Evdebex.Backup;
 using Evdebex.Core.Memory;
@@ -56,6 +56,6 @@ public sealed record MemoryCleanOutcome(
 
     /// <summary>Geçmiş günlüğüne giden durum: başarısız parçalar varsa "başarıyla tamamlandı" demez.</summary>
     public OperationStatus Status => Report.AllSucceeded
-        ? OperationStatus.Applied
-        : Report.AnySucceeded ? OperationStatus.PartialFailure : OperationStatus.Failed;
+        ? OperationStatus.Completed
+        : Report.AnySucceeded ? OperationStatus.CompletedWithErrors : OperationStatus.Failed;
 }

@@ -6,17 +6,10 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Media.Animation;
 
-using Evdebex.App.Models;
 using Evdebex.App.Services;
-using Evdebex.App.Support;
-using Evdebex.Core.CommandPalette;
-using Evdebex.Core.Navigation;
-using Evdebex.Core.Results;
-using Evdebex.Core.Tooling;
 using Evdebex.Hardware;
 using Evdebex.Optimization;
 using Evdebex.Updates;
-using Evdebex.Updates.DriverGuidance;
 
 namespace Evdebex.App.ViewModels;
 

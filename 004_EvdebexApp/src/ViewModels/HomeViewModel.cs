@@ -319,7 +319,7 @@ public sealed partial class HomeViewModel : PageViewModel, IShutdownParticipant,
             // 90 % used or more gives a warning and 97 % or more is critical, e.g. 95 % is a
             // warning.
             foreach (var v in s.Volumes.Where(v => v.UsedPercent >= 90))
-                items.Add(new HealthItem(v.UsedPercent >= 97 ? HealthLevel.Critical : HealthLevel.Warning,
+                items.Add(new HealthItem(v.UsedPercent >= 97 ? HealthLevel.Danger : HealthLevel.Warning,
                     Loc.Instance.Format("Health_LowSpace", v.Name, Units.Percent(v.UsedPercent), Units.Bytes(v.FreeBytes, 1))));
             if (s is { MemoryUsedBytes: { } used, MemoryTotalBytes: { } total } && total > 0 && 100.0 * used / total >= 90)
                 items.Add(new HealthItem(HealthLevel.Warning, Loc.Instance.Format("Health_HighMemory", Units.Percent(100.0 * used / total))));
@@ -337,8 +337,8 @@ public sealed partial class HomeViewModel : PageViewModel, IShutdownParticipant,
         var disksBad = _inventory?.Disks.Where(d => d.Health is "Warning" or "Unhealthy") ?? Enumerable.Empty<DiskInfo>();
         foreach (var d in disksBad)
             items.Add(new HealthItem(
-                d.Health == "Unhealthy" ? HealthLevel.Critical : HealthLevel.Warning,
-                Loc.Instance.Format("Health_Disk", d.Name)));
+                d.Health == "Unhealthy" ? HealthLevel.Danger : HealthLevel.Warning,
+                Loc.Instance.Format("Health_Disk", d.FriendlyName)));
 
         var attention = CountAttention();
         if (attention > 0)
@@ -381,8 +381,7 @@ public sealed partial class HomeViewModel : PageViewModel, IShutdownParticipant,
         {
             // A null journal counts as 0.
             _attentionCount = _changes.Journal?.GetRevertible()
-                .Count(o => o.Status is OperationStatus.Applied or OperationStatus.PartiallyReverted
-                                     or OperationStatus.IrreversibleApplied) ?? 0;
+                .Count(o => o.Status is OperationStatus.Applied or OperationStatus.RevertFailed) ?? 0;
         }
         catch (Exception ex)
         {
@@ -404,11 +403,11 @@ public sealed partial class HomeViewModel : PageViewModel, IShutdownParticipant,
         var loc = Loc.Instance;
         if (i.Os is { } os)
         {
-            SystemInfo.Add(new InfoRow(loc["Info_Os"], (os.Name + " " + os.Version).Trim()));
-            SystemInfo.Add(new InfoRow(loc["Info_Build"], os.Build + " (" + os.Architecture + ")"));
+            SystemInfo.Add(new InfoRow(loc["Info_Os"], (os.Name + " " + os.Release).Trim()));
+            SystemInfo.Add(new InfoRow(loc["Info_Build"], os.Version + " (" + os.Architecture + ")"));
         }
         if (i.Cpu is { } cpu)
-            SystemInfo.Add(new InfoRow(loc["Info_Cpu"], cpu.Name + "\n" + loc.Format("Info_CpuCores", cpu.Cores, cpu.LogicalProcessors)));
+            SystemInfo.Add(new InfoRow(loc["Info_Cpu"], cpu.Name + "\n" + loc.Format("Info_CpuCores", cpu.Cores, cpu.Threads)));
 
         foreach (var gpu in i.Gpus)
         {
@@ -416,7 +415,7 @@ public sealed partial class HomeViewModel : PageViewModel, IShutdownParticipant,
             // shows only its name.
             string[] tags =
             {
-                gpu.DedicatedMemoryBytes is { } vram ? Units.Bytes(vram, 0) : null!,
+                gpu.Vram is { } vram ? Units.Bytes(vram, 0) : null!,
                 gpu.DriverVersion is { } driver ? loc.Format("Info_Driver", driver) : null!
             };
             var detail = string.Join(" · ", tags.Where(x => x != null));
@@ -434,7 +433,7 @@ public sealed partial class HomeViewModel : PageViewModel, IShutdownParticipant,
             // Sağlık ve ortam arayüz dilinin sözlüğünden yazılır.
             var media = disk.Media switch
             {
-                DiskMediaKind.SolidState => "SSD",
+                DiskMediaKind.Ssd => "SSD",
                 DiskMediaKind.Hdd => "HDD",
                 DiskMediaKind.Scm => "SCM",
                 _ => loc["Info_UnknownMedia"]
@@ -444,7 +443,7 @@ public sealed partial class HomeViewModel : PageViewModel, IShutdownParticipant,
             var health = disk.Health is { } h
                 ? loc["DiskHealth_" + h]
                 : loc["DiskHealth_Unknown"];
-            SystemInfo.Add(new InfoRow(loc["Info_Disk"], $"{disk.Name}\n{Units.Bytes(disk.SizeBytes, 0)} · {disk.Bus} {media} · {health}"));
+            SystemInfo.Add(new InfoRow(loc["Info_Disk"], $"{disk.FriendlyName}\n{Units.Bytes(disk.SizeBytes, 0)} · {disk.Bus} {media} · {health}"));
         }
 
         // Each scan problem gets its own row, so a partial scan still shows what could not be
@@ -469,7 +468,7 @@ public sealed partial class HomeViewModel : PageViewModel, IShutdownParticipant,
 
         // The first module with a positive speed is used, and modules reporting null or 0 are
         // skipped. The invariant culture keeps the number free of group separators.
-        var speed = m.Modules.Select(x => x.SpeedMTs).FirstOrDefault(x => x is > 0);
+        var speed = m.Modules.Select(x => x.SpeedMhz).FirstOrDefault(x => x is > 0);
         return speed is { } mts
             ? $"{total} ({layout}, {mts.ToString(System.Globalization.CultureInfo.InvariantCulture)} MT/s)"
             : total + " (" + layout + ")";

@@ -49,10 +49,10 @@ public sealed partial class MemoryAreaOption : ObservableObject
     public bool IsUndocumented => MemoryAreaInfo.IsUndocumented(Area);
 
     /// <summary>
-    /// True when the area includes either flag; for example, FileSystemCache alone gives a non-zero
+    /// True when the area includes either flag; for example, SystemFileCache alone gives a non-zero
     /// AND and so true.
     /// </summary>
-    public bool MaySlowDown => (Area & (MemoryAreas.FileSystemCache | MemoryAreas.BackgroundCache)) != 0;
+    public bool MaySlowDown => (Area & (MemoryAreas.SystemFileCache | MemoryAreas.StandbyList)) != 0;
 
     [ObservableProperty] private bool _isSelected;
     /// <summary>
@@ -106,15 +106,15 @@ public sealed class MemoryResultViewModel
             => Loc.Instance["Mem_ResultNoGain"],
         _ when outcome.RecoveredBytes < 1_048_576
             => Loc.Instance.Format("Mem_ResultFreed", Units.Bytes(outcome.FreeChangeBytes ?? 0)),
-        OperationStatus.Partial => Loc.Instance.Format("Mem_ResultPartial", Units.Bytes(outcome.RecoveredBytes)),
+        OperationStatus.CompletedWithErrors => Loc.Instance.Format("Mem_ResultPartial", Units.Bytes(outcome.RecoveredBytes)),
         _ => Loc.Instance.Format("Mem_ResultOk", Units.Bytes(outcome.RecoveredBytes)),
     };
 
     /// <summary>Para colorear el resumen como el de los otros módulos.</summary>
     public string Kind => outcome.Status switch
     {
-        OperationStatus.Applied => "Good",
-        OperationStatus.Partial => "Attention",
+        OperationStatus.Completed => "Good",
+        OperationStatus.CompletedWithErrors => "Attention",
         _ => "Danger",
     };
 

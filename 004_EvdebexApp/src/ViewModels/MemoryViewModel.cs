@@ -61,7 +61,7 @@ public sealed partial class MemoryViewModel : PageViewModel
         // 0b101 checks areas 0b001 and 0b100 but not 0b010.
         foreach(var area in MemoryAreaInfo.ExecutionOrder.OrderBy(a=>MemoryAreaInfo.IsUndocumented(a)).ThenBy(a=>(int)a))
         {
-            Areas.Add(new MemoryAreaOption(area,isSelected:(current&area)==area,OnAreaChanged));
+            Areas.Add(new MemoryAreaOption(area,selected:(current&area)==area,OnAreaChanged));
         }
 
         // Subscribed once here rather than on activation, so OnCleaned must itself ignore events
@@ -250,7 +250,7 @@ public sealed partial class MemoryViewModel : PageViewModel
 
         // Any undocumented area in the selection adds the slow-down paragraph after a blank line
         // and raises the dialog to Warning kind.
-        var undocumented=(selected&MemoryAreas.AllUndocumented)!=0;
+        var undocumented=(selected&MemoryAreaInfo.Undocumented)!=0;
         var message=Loc.Instance["Mem_ConfirmBody"]+(undocumented?Environment.NewLine+Environment.NewLine+Loc.Instance["Mem_ConfirmSlowDown"]:string.Empty);
 
         var confirmed=_dialogs.Show(new DialogRequest(
