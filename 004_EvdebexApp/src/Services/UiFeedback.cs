@@ -13,15 +13,6 @@ using Evdebex.Hardware.Memory;
 
 namespace Evdebex.App.Services;
 
-public enum DialogKind
-{
-    Info,
-    Success,
-    Warning,
-    Error,
-    Question,
-}
-
 /// <summary>
 /// Bir iletişim kutusu isteği: başlık, gövde, düğme metinleri, tür ve isteğe bağlı ayrıntılar ile not.
 /// </summary>
