@@ -48,8 +48,9 @@ public static class RuntimeComponents
             .Where(v => v.StartsWith(major + ".", StringComparison.Ordinal))
             .Select(v => (Text: v, Parsed: System.Version.TryParse(v.Split('-')[0], out var p) ? p : null))
             .Where(v => v.Parsed is not null)
-            .MaxBy(v => v.Parsed)
-            .Text;
+            .OrderByDescending(v => v.Parsed)
+            .Select(v => v.Text)
+            .FirstOrDefault();
         return new RuntimeComponent($".NET Desktop Runtime {major} (x64)", version is not null, version,
             "Microsoft.DotNet.DesktopRuntime." + major);
     }

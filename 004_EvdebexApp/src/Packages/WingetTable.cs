@@ -2,9 +2,9 @@
  * Reads the fixed-width tables that winget prints for search, list and upgrade into package
  * rows. Winget localizes the column titles, so columns are found by position: each title in the
  * line above the dash line starts a column, and the order is always name, id, version, then
- * either the available version and the source (five columns) or a match or source column. Spinner
- * text that winget writes with carriage returns before the table is dropped, as a console would
- * overwrite it.
+ * either the available version and the source (five columns), search's match and source columns,
+ * or the source alone. Spinner text that winget writes with carriage returns before the table is
+ * dropped, as a console would overwrite it.
  */
 namespace Evdebex.Packages;
 
@@ -48,9 +48,10 @@ public static class WingetTable
 
             var id = Cell(line, starts, 1);
             if (id.Length == 0 || id.Contains(' ')) continue;
+            // Search's match column ("Tag: code") stands there too, and always holds a space.
             var available = starts.Length >= ColumnsWithAvailable ? Cell(line, starts, 3) : string.Empty;
             packages.Add(new WingetPackage(id, Cell(line, starts, 0), Cell(line, starts, 2),
-                available.Length == 0 ? null : available));
+                available.Length == 0 || available.Contains(' ') ? null : available));
         }
 
         return packages;
