@@ -11,7 +11,8 @@ using System.Text;
 namespace Evdebex.Packages;
 
 /// <summary>Bir winget çalıştırmasının sonucu.</summary>
-public sealed record WingetResult(int ExitCode, string Output, string? LastMessage)
+/// <remarks><see cref="LastMessage"/> is winget's last printed line, empty when it printed none.</remarks>
+public sealed record WingetResult(int ExitCode, string Output, string LastMessage)
 {
     public bool Succeeded => ExitCode == 0;
 }
@@ -71,7 +72,7 @@ public sealed class WingetRunner
 
         var output = new StringBuilder();
         var line = new StringBuilder();
-        string? last = null;
+        var last = string.Empty;
         var buffer = new char[4096];
         int read;
         while ((read = await process.StandardOutput.ReadAsync(buffer).ConfigureAwait(false)) > 0)

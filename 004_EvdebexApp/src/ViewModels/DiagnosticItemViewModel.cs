@@ -33,9 +33,9 @@ public sealed class DiagnosticItemViewModel
     /// <summary>Glifo de Segoe MDL2 según el veredicto.</summary>
     public string Glyph => Result.Status switch
     {
-        DiagnosticStatus.Correct => "\uE73E",
-        DiagnosticStatus.Incorrect => "\uE7BA",
-        DiagnosticStatus.Error => "\uE711",
+        DiagnosticStatus.Pass => "\uE73E",
+        DiagnosticStatus.Warning => "\uE7BA",
+        DiagnosticStatus.Fail => "\uE711",
         _ => "\uE738",
     };
 }

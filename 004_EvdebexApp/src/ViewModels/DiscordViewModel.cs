@@ -158,7 +158,7 @@ public sealed partial class DiscordViewModel : ObservableObject
             var lines = notable.Select(e =>
                 Loc.Instance.Format(e.Running ? "Dpi_External_Running" : "Dpi_External_Auto",
                     e.Name, e.ExecutablePath,
-                    MethodName(e.Arguments))).ToList();
+                    MethodName(e.Arguments ?? string.Empty))).ToList();
 
             // One unsupported service among the listed ones switches the closing note from the
             // takeover text to the unsupported text. This matches ApplyAsync, which refuses to
@@ -265,7 +265,7 @@ public sealed partial class DiscordViewModel : ObservableObject
         // any running service.
         var source = _external.FirstOrDefault(e => e.Running && e.DnsRedirect is not null)
                      ?? _external.FirstOrDefault(e => e.Running);
-        var sourceMethod = source is null ? null : FindMethod(source.Arguments);
+        var sourceMethod = source is null ? null : FindMethod(source.Arguments ?? string.Empty);
         // Method choice falls back from the installed method, to the source service's method, to
         // the default. The result is always passed through WithDns.
         var method = GoodbyeDpiMethods.WithDns(
@@ -276,9 +276,9 @@ public sealed partial class DiscordViewModel : ObservableObject
             Installed = true,
             Method = method.Id,
             Scope = current?.Scope
-                    ?? (source is null || source.Arguments.Contains("--blacklist", StringComparison.Ordinal)
-                        ? DpiScope.ListedSites
-                        : DpiScope.EverySite),
+                    ?? (source is null || source.Arguments?.Contains("--blacklist", StringComparison.Ordinal) == true
+                        ? DpiScope.Discord
+                        : DpiScope.All),
             AutoStart = current?.AutoStart ?? source?.StartsAutomatically ?? true,
             Running = true
         };
@@ -498,7 +498,7 @@ public sealed partial class DiscordViewModel : ObservableObject
             await LoadAsync().ConfigureAwait(true);
 
             // Hizmet başlatıldıysa bağlantı kısa bir beklemeden sonra yeniden sınanır.
-            if (result.Outcome == RunOutcome.Success && action.Desired.Running)
+            if (result.Outcome == RunOutcome.Applied && action.Desired.Running)
             {
                 // Checks are re-run only when the apply succeeded and the desired state is
                 // running. The 1.5-second pause gives the started service time before the probe.
@@ -554,6 +554,11 @@ public sealed partial class DiscordViewModel : ObservableObject
     }
 
     partial void OnRevertOperationIdChanged(long? value) => OnPropertyChanged("CanRevert");
+
+    /// <summary>Günlükte geri alınabilir bir GoodbyeDPI değişikliği var mı.</summary>
+    public bool CanRevert => RevertOperationId is not null;
+
+    private bool CanRevertNow() => !IsBusy && CanRevert;
 
     private static string ChangeHandlerDescribe(GoodbyeDpiState s)
         => ChangeHandlers.Get("dpi").Describe(s.ToJson());

@@ -2,7 +2,6 @@
  * Names the network page's tabs: DNS, troubleshooting and Discord.
  */
 using System.Net.NetworkInformation;
-using Evdebex.Core.I18n;
 using Evdebex.Network;
 
 namespace Evdebex.App.ViewModels;

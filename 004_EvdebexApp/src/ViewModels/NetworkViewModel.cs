@@ -133,7 +133,7 @@ public sealed partial class NetworkViewModel : PageViewModel
         _isSupported = Environment.OSVersion.Version.Build >= 19041;
         // Built once as fixed text and never refreshed, unlike the values raised by RaiseDpiDns.
         // The port is formatted with invariant culture so it never gains a group separator.
-        DpiDnsAddresses = $"IPv4 {"77.88.8.8"}  ·  IPv6 {"2a02:6b8::feed:0ff"}  ·  port {1253.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
+        DpiDnsAddresses = $"IPv4 {GoodbyeDpiMethods.DnsAddressV4}  ·  IPv6 {GoodbyeDpiMethods.DnsAddressV6}  ·  port {GoodbyeDpiMethods.DnsPort.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
         _services = services;
         _dialogs = dialogs;
 
@@ -512,6 +512,11 @@ public sealed partial class NetworkViewModel : PageViewModel
 
     partial void OnRevertOperationIdChanged(long? value) => OnPropertyChanged("CanRevertDns");
 
+    /// <summary>Seçili bağdaştırıcının geri alınabilir bir DNS değişikliği var mı.</summary>
+    public bool CanRevertDns => RevertOperationId is not null;
+
+    private bool CanRevert() => !IsBusy && CanRevertDns;
+
     partial void OnInterceptionDetectedChanged(bool? value) => OnPropertyChanged(nameof(InterceptionText));
 
     [RelayCommand(CanExecute = nameof(CanRun))]
@@ -632,7 +637,7 @@ public sealed partial class NetworkViewModel : PageViewModel
             DpiDnsLatencyText = "…";
             // This fixed address and port is measured on its own and never competes for the
             // fastest mark.
-            TimeSpan? dpiTime = await Task.Run(() => DnsProbe.MeasureAsync(IPAddress.Parse("77.88.8.8"), 1253, ct), ct).ConfigureAwait(true);
+            TimeSpan? dpiTime = await Task.Run(() => DnsProbe.MeasureAsync(IPAddress.Parse(GoodbyeDpiMethods.DnsAddressV4), GoodbyeDpiMethods.DnsPort, ct), ct).ConfigureAwait(true);
             // Latency is rounded to whole milliseconds with a floor of 1, so a 0.4 ms reply shows
             // as 1 ms rather than 0.
             DpiDnsLatencyText = dpiTime is { } t2
@@ -794,7 +799,7 @@ public sealed partial class NetworkViewModel : PageViewModel
             // The cache flush and the clearing of the custom boxes happen only on full completion.
             // The adapter is reloaded in every outcome, so the card shows what was actually
             // written.
-            if (result.Outcome == RunOutcome.Completed)
+            if (result.Outcome == RunOutcome.Applied)
             {
                 DnsProbe.FlushResolverCache();
                 CustomPrimary = null;
