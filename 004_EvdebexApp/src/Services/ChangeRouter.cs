@@ -1,11 +1,14 @@
 /*
  * The app's change executor. Reading needs no elevation, so capture, comparison and description run
- * in this process through the kind's handler. A User target is written here as well; an
- * Administrator target is written by the elevated helper through its apply command. The kinds
+ * in this process through the kind's handler. A User target is written here as well, after
+ * ChangePolicy allows it (a refusal throws ChangeException with the policy's message, as the helper
+ * answers one); an Administrator target is written by the elevated helper through its apply
+ * command, which asks the same policy. The kinds
  * memory, update and repair are journal records only: their state text is already the description.
  * A refused elevation comes from the agent client as a ChangeException with ElevationDenied set.
  */
 using Evdebex.Core.Changes;
+using Evdebex.Security;
 using Evdebex.Security.Agent;
 using Evdebex.SystemOps;
 
@@ -27,6 +30,10 @@ public sealed class ChangeRouter : IChangeExecutor
     {
         if (target.Privilege == PrivilegeLevel.User)
         {
+            if (ChangePolicy.Validate(target) is { } refusal)
+            {
+                throw new ChangeException(refusal);
+            }
             ChangeHandlers.Get(target.Kind).Apply(target.Path, state);
             return;
         }
