@@ -70,7 +70,7 @@ public sealed class RepairService
         try
         {
             // Ajanın durumu yoklanır; yanıt kullanılmaz.
-            await agent.SendAsync(new AgentRequest { Command = AgentCommand.Status }, cancel)
+            await agent.SendAsync(new AgentRequest { Command = AgentCommand.Status }, CancellationToken.None)
                 .ConfigureAwait(true);
 
             // Sistemi değiştiren onarımdan önce restore noktası; oluşturulamıyorsa kullanıcı karar verir.
@@ -86,7 +86,7 @@ public sealed class RepairService
                 {
                     Command = AgentCommand.CreateRestorePoint,
                     Description = Loc.Instance.Format("Rep_RestorePointName", Loc.Instance["Rep_Name_" + kind])
-                }, cancel).ConfigureAwait(true);
+                }, CancellationToken.None).ConfigureAwait(true);
                 // A response without a restore point result is treated as Failed, keeping the
                 // agent's error as its message.
                 rp = created.RestorePoint
@@ -102,7 +102,7 @@ public sealed class RepairService
             }
 
             var response = await agent.SendAsync(new AgentRequest
-                { Command = AgentCommand.StartRepair, Repair = kind }, cancel).ConfigureAwait(true);
+                { Command = AgentCommand.StartRepair, Repair = kind }, CancellationToken.None).ConfigureAwait(true);
             // A rejected start is recorded as a failed repair carrying the agent's error.
             if (!response.Success)
                 return Finish(kind, Failed(kind, response.Error), rp, response.Error);
