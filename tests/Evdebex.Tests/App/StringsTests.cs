@@ -44,14 +44,18 @@ public class StringsTests
     {
         var key = new Regex("\"([A-Z][A-Za-z0-9]*_[A-Za-z0-9_]*[A-Za-z0-9])\"");
         var tr = new Regex(@"\{loc:Tr ([A-Za-z0-9_]+)\}");
-        foreach (var folder in new[] { "004_EvdebexApp", "006_EvdebexOptimization", "010_EvdebexNetwork" })
+        // Any whole literal handed to Loc, with or without an underscore, in every folder.
+        var loc = new Regex(@"Loc\.Instance(?:\[|\.Format\()\s*""([^""]+)""\s*[\],)]");
+        var keyFolders = new[] { "004_EvdebexApp", "006_EvdebexOptimization", "010_EvdebexNetwork" };
+        foreach (var folder in Directory.EnumerateDirectories(Root, "0*_Evdebex*").Select(Path.GetFileName))
         {
-            foreach (var file in Directory.EnumerateFiles(Path.Combine(Root, folder, "src"), "*.*", SearchOption.AllDirectories))
+            foreach (var file in Directory.EnumerateFiles(Path.Combine(Root, folder!, "src"), "*.*", SearchOption.AllDirectories))
             {
                 var text = File.ReadAllText(file);
-                var found = file.EndsWith(".cs", StringComparison.Ordinal) ? key.Matches(text)
-                    : file.EndsWith(".xaml", StringComparison.Ordinal) ? tr.Matches(text) : null;
-                foreach (Match m in found ?? Enumerable.Empty<Match>()) yield return m.Groups[1].Value;
+                var found = !file.EndsWith(".cs", StringComparison.Ordinal)
+                    ? (file.EndsWith(".xaml", StringComparison.Ordinal) ? tr.Matches(text) : Enumerable.Empty<Match>())
+                    : keyFolders.Contains(folder) ? key.Matches(text).Concat(loc.Matches(text)) : loc.Matches(text);
+                foreach (Match m in found) yield return m.Groups[1].Value;
             }
         }
     }
@@ -77,7 +81,7 @@ public class StringsTests
             .Concat(new[] { "Healthy", "Warning", "Unhealthy", "Unknown" }.Select(h => "DiskHealth_" + h))
             .Concat(areas.SelectMany(a => new[] { "MemArea_" + a, "MemAreaDesc_" + a }))
             .Concat(PerformanceCatalog.All.SelectMany(a => new[] { a.TitleKey, a.DescriptionKey, a.SideEffectsKey }))
-            .Concat(GoodbyeDpiMethods.All.SelectMany(m => new[] { m.TitleKey, m.DescriptionKey }))
+            .Concat(GoodbyeDpiMethods.All.SelectMany(m => new[] { m.TitleKey, m.TitleKey + "_Short", m.DescriptionKey }))
             .Concat(PackageCatalog.Presets.SelectMany(p => new[] { "Apps_Preset_" + p.Key, "Apps_Preset_" + p.Key + "_Desc" }))
             .Concat(DnsPresets.All.Select(p => p.DescriptionKey));
     }
