@@ -52,10 +52,10 @@ public class StringsTests
             foreach (var file in Directory.EnumerateFiles(Path.Combine(Root, folder!, "src"), "*.*", SearchOption.AllDirectories))
             {
                 var text = File.ReadAllText(file);
-                var found = !file.EndsWith(".cs", StringComparison.Ordinal)
-                    ? (file.EndsWith(".xaml", StringComparison.Ordinal) ? tr.Matches(text) : Enumerable.Empty<Match>())
-                    : keyFolders.Contains(folder) ? key.Matches(text).Concat(loc.Matches(text)) : loc.Matches(text);
-                foreach (Match m in found) yield return m.Groups[1].Value;
+                var found = file.EndsWith(".cs", StringComparison.Ordinal) ? (keyFolders.Contains(folder) ? key.Matches(text) : null)
+                    : file.EndsWith(".xaml", StringComparison.Ordinal) ? tr.Matches(text) : null;
+                foreach (Match m in found ?? Enumerable.Empty<Match>()) yield return m.Groups[1].Value;
+                foreach (Match m in loc.Matches(text)) yield return m.Groups[1].Value;
             }
         }
     }
