@@ -64,11 +64,12 @@ public sealed class ChangeServices : IShutdownParticipant
     /// <summary>Açar ve önceki oturumun yarıda kalmış işlemlerini kurtarır.</summary>
     public static ChangeServices Open()
     {
+        OperationJournal? journal = null;
         try
         {
             // The data folder is created first so the database can be created on first run.
             Directory.CreateDirectory(EvdebexPaths.DataRoot);
-            OperationJournal journal = new(DatabasePath);
+            journal = new(DatabasePath);
             // The recovered count is kept as InterruptedOnStartup.
             int interrupted = journal.RecoverInterrupted();
             if (interrupted > 0)
@@ -81,7 +82,9 @@ public sealed class ChangeServices : IShutdownParticipant
         catch (Exception e)
         {
             // Every exception, including one from recovery, degrades to no journal, keeps the
-            // message in JournalError and reports zero interrupted operations.
+            // message in JournalError and reports zero interrupted operations. A journal already
+            // opened is closed first.
+            journal?.Dispose();
             AppLog.Error("İşlem geçmişi veritabanı açılamadı.", e);
             return new ChangeServices(null, e.Message, 0);
         }

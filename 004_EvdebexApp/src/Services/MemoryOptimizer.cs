@@ -242,8 +242,10 @@ public sealed class MemoryOptimizer : IShutdownParticipant, IDisposable
 
     public void Dispose()
     {
-        // Cancels the auto loop before the semaphore is disposed.
+        // Cancels the auto loop, then waits for a cleanup still in progress, so its finally
+        // releases the semaphore before it is disposed.
         Shutdown();
+        _gate.Wait();
         _gate.Dispose();
     }
 

@@ -242,14 +242,19 @@ public sealed partial class HomeViewModel : PageViewModel, IShutdownParticipant,
             // so the collections below are changed on the UI thread.
             var inventory = await Task.Run(InventoryScanner.Scan).ConfigureAwait(true);
             _inventory = inventory;
-            // Exceptions are not caught here; finally only resets IsScanning. When the scan is
-            // started from OnActivated, the task is discarded.
             _inventoryStore.Save(inventory);
             foreach (var problem in inventory.Problems)
                 AppLog.Warn("Donanım taraması: " + problem);
             RebuildSystemInfo();
             // Yeni envanteri bir sonraki ölçümü beklemeden yansıt.
             Apply(_last);
+        }
+        catch (Exception ex)
+        {
+            // A failed scan or save is logged, since the task started from OnActivated is
+            // discarded, and the rows show whatever inventory is held.
+            AppLog.Error("Donanım taraması başarısız.", ex);
+            RebuildSystemInfo();
         }
         finally
         {

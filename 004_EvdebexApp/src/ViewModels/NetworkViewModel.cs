@@ -922,7 +922,13 @@ public sealed partial class NetworkViewModel : PageViewModel
         }
         catch (ChangeException ex)
         {
-            // Only ChangeException becomes a read error here.
+            // Only ChangeException becomes a read error here, and a stale read's error is dropped
+            // like its result.
+            if (!ReferenceEquals(adapter, SelectedAdapter))
+            {
+                return;
+            }
+
             _readError = ex.Message;
         }
 

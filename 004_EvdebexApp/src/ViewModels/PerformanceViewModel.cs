@@ -260,9 +260,14 @@ public sealed partial class PerformanceViewModel : PageViewModel
         // Rows without a recorded operation have nothing to undo.
         if (item?.RevertOperationId is not { } opId) return;
         // The row is re-read only when a revert was actually attempted, so a declined confirmation
-        // leaves it unchanged.
+        // leaves it unchanged. The refresh's busy text replaces the revert's outcome line, which is
+        // put back once the refresh has cleared it.
         if (await RevertOperationAsync(opId, item.Title, item.NeedsAdministrator))
+        {
+            var message = StatusMessage;
             await RunAsync(ct => RefreshItemAsync(item, ct));
+            StatusMessage ??= message;
+        }
     }
 
     [RelayCommand(CanExecute = nameof(CanRun))]

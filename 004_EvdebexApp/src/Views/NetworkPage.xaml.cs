@@ -2,7 +2,8 @@
  * Keeps the Network page's ScrollViewer at the top in two cases: when the view model's SelectedTab
  * changes, and the first time IsLoading turns false after the page loads. Attach moves a single
  * PropertyChanged subscription to the current NetworkViewModel on every DataContext change and
- * drops it on Unloaded. Loaded re-arms the one-shot flag that gates the after-load scroll.
+ * drops it on Unloaded. Loaded attaches the data context's model again and re-arms the one-shot
+ * flag that gates the after-load scroll.
  */
 using System.ComponentModel;
 using System.Windows.Controls;
@@ -29,7 +30,12 @@ public partial class NetworkPage : UserControl
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
         // The page lives in a cached host, so "shown/hidden" is Loaded/Unloaded, not Initialized.
-        Loaded += (_, _) => _scrollAfterLoad = true;
+        // The data context is unchanged when the page comes back, so Loaded attaches it again.
+        Loaded += (_, _) =>
+        {
+            _scrollAfterLoad = true;
+            Attach(DataContext as NetworkViewModel);
+        };
         Unloaded += (_, _) => Attach(null);
     }
 

@@ -1,8 +1,8 @@
 /*
  * Scrolls the Performance page back to the top whenever its view model's SelectedTab changes. The
  * constructor routes DataContextChanged to Attach. Attach moves the PropertyChanged subscription
- * to the new PerformanceViewModel, or to none when the context is another type, and Unloaded
- * detaches it.
+ * to the new PerformanceViewModel, or to none when the context is another type. Unloaded
+ * detaches it, and Loaded attaches the data context's model again.
  */
 using System.ComponentModel;
 using System.Windows.Controls;
@@ -25,6 +25,8 @@ public partial class PerformancePage : UserControl
     {
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
+        // The data context is unchanged when the cached page comes back, so Loaded attaches it again.
+        Loaded += (_, _) => Attach(DataContext as PerformanceViewModel);
         Unloaded += (_, _) => Attach(null);
     }
 
