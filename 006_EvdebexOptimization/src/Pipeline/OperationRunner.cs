@@ -175,11 +175,13 @@ public sealed class OperationRunner
                     break;
                 }
             }
-            catch (ChangeException ex)
+            catch (Exception ex)
             {
+                // Any failure, the caller's cancellation included, ends the writes and rolls back
+                // what was applied.
                 failure = ex.Message;
                 // The elevation flag affects the outcome only when nothing had been applied yet.
-                elevationDenied = ex.ElevationDenied;
+                elevationDenied = ex is ChangeException { ElevationDenied: true };
                 break;
             }
         }
@@ -209,10 +211,10 @@ public sealed class OperationRunner
                     rollbackErrors.Add($"{change.Target.Path}: eski değere döndürülemedi.");
                 }
             }
-            catch (ChangeException ex)
+            catch (Exception ex)
             {
-                // A failing revert does not stop the loop; the remaining changes are still
-                // reverted.
+                // A failing revert, of any kind, does not stop the loop; the remaining changes are
+                // still reverted.
                 rollbackErrors.Add(ex.Message);
             }
         }

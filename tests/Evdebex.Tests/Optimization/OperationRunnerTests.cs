@@ -1,7 +1,7 @@
 /*
  * The optimization pipeline over a journal in a temporary folder and a fake executor that keeps
- * target states in memory: preview, apply and revert, rollback after a failed write, nothing to
- * change, and the restore-point rule.
+ * target states in memory: preview, apply and revert, rollback after a failed or cancelled write,
+ * nothing to change, and the restore-point rule.
  */
 using Evdebex.Backup;
 using Evdebex.Core.Changes;
@@ -79,6 +79,20 @@ public sealed class OperationRunnerTests : IDisposable
     }
 
     [Fact]
+    public async Task Cancelled_write_rolls_back_and_completes_the_record()
+    {
+        foreach (var p in new[] { "a", "b" }) _executor.States[p] = "0";
+        _executor.FailOn = "b";
+        _executor.FailWith = new OperationCanceledException();
+
+        var result = await Runner().ApplyAsync(Plan(("a", "1"), ("b", "1")), "t", new RunOptions(false), CancellationToken.None);
+
+        Assert.Equal(RunOutcome.FailedRolledBack, result.Outcome);
+        Assert.Equal(new[] { "a=1", "a=0" }, _executor.Writes);
+        Assert.Equal(OperationStatus.Failed, _journal.Get(result.Operation!.Id)!.Status);
+    }
+
+    [Fact]
     public async Task Nothing_to_change_reports_NothingToDo_and_journals_nothing()
     {
         _executor.States["a"] = "1";
@@ -124,13 +138,14 @@ public sealed class OperationRunnerTests : IDisposable
         public Dictionary<string, string> States { get; } = [];
         public List<string> Writes { get; } = [];
         public string? FailOn { get; set; }
+        public Exception? FailWith { get; set; }
 
         public Task<string> CaptureAsync(ChangeTarget target, CancellationToken cancellationToken) =>
             Task.FromResult(States[target.Path]);
 
         public Task ApplyAsync(ChangeTarget target, string state, CancellationToken cancellationToken)
         {
-            if (target.Path == FailOn) throw new ChangeException("yazılamadı: " + target.Path);
+            if (target.Path == FailOn) throw FailWith ?? new ChangeException("yazılamadı: " + target.Path);
             Writes.Add($"{target.Path}={state}");
             States[target.Path] = state;
             return Task.CompletedTask;
