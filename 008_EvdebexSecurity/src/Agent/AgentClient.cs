@@ -3,8 +3,8 @@
  * SendAsync takes the lock and lets EnsureConnectedAsync either reuse the current pipe or launch a
  * fresh helper behind a UAC prompt. It then stamps a new request id, writes the request and reads
  * one response, which must echo that id. The pipe, the process and the last-use time are shared
- * state guarded by the lock; any transport failure or mismatched id goes through Reset, so the
- * next call starts over with a new helper.
+ * state guarded by the lock; any transport failure, mismatched id or cancelled exchange goes
+ * through Reset, so the next call starts over with a new helper.
  */
 using System;
 using System.Diagnostics;
@@ -115,6 +115,13 @@ public sealed class AgentClient : IShutdownParticipant, IDisposable
             throw new ChangeException("Yönetici yardımcısıyla iletişim kurulamadı: " + exception.Message,
                 exception);
         }
+        catch (OperationCanceledException)
+        {
+            // The caller's own cancellation can leave a reply unread on the pipe, so the pipe is
+            // reset as well and the cancellation goes on to the caller.
+            Reset();
+            throw;
+        }
         finally
         {
             _lock.Release();
@@ -187,6 +194,11 @@ public sealed class AgentClient : IShutdownParticipant, IDisposable
             // Gives the helper 20 seconds after launch to open its end of the pipe; caller
             // cancellation still surfaces as OperationCanceledException.
             await client.ConnectAsync(TimeSpan.FromSeconds(20), ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            await client.DisposeAsync().ConfigureAwait(false);
+            throw;
         }
         catch (TimeoutException timeout)
         {
