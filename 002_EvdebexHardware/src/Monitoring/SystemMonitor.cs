@@ -121,6 +121,17 @@ public sealed partial class SystemMonitor : IDisposable
         catch (Exception ex)
         {
             AppLog.Error("Sistem izleme durdu.", ex);
+            // The ended loop gives up its token source, so IsRunning turns false and a later Start
+            // runs a new loop.
+            lock (_gate)
+            {
+                if (_cts is not null && _cts.Token == ct)
+                {
+                    _cts.Dispose();
+                    _cts = null;
+                    _loop = null;
+                }
+            }
         }
         finally
         {
