@@ -181,9 +181,9 @@ public sealed partial class DnsServerHandler : IChangeHandler
                 return "Bu adres DNS sunucusu olarak kullanılamaz: " + server;
         }
 
-        // Duplicates are compared as entered text, ignoring case, after every address has passed
-        // the checks above.
-        if (servers.Distinct(StringComparer.OrdinalIgnoreCase).Count() != servers.Count)
+        // Duplicates are compared in the normalized form that Write sets, ignoring case, after every
+        // address has passed the checks above.
+        if (Normalize(servers).Distinct(StringComparer.OrdinalIgnoreCase).Count() != servers.Count)
             return "Aynı DNS sunucusu birden fazla kez girildi.";
         return null;
     }
