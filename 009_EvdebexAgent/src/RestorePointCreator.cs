@@ -87,8 +87,9 @@ public static class RestorePointCreator
     private static long? LatestSequence()
     {
         using var searcher = new ManagementObjectSearcher(@"\\.\root\default", "SELECT SequenceNumber FROM SystemRestore");
+        using var points = searcher.Get();
         long? highest = null;
-        foreach (ManagementBaseObject point in searcher.Get())
+        foreach (ManagementBaseObject point in points)
         {
             using (point)
             {
