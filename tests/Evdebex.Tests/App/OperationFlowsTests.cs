@@ -89,7 +89,7 @@ public sealed class OperationFlowsTests : IDisposable
         _dir.Delete(recursive: true);
     }
 
-    private sealed class FakeExecutor : IChangeExecutor
+    internal sealed class FakeExecutor : IChangeExecutor
     {
         public string State { get; set; } = "";
         public Task<string> CaptureAsync(ChangeTarget target, CancellationToken cancellationToken) => Task.FromResult(State);
@@ -102,7 +102,7 @@ public sealed class OperationFlowsTests : IDisposable
         public string Describe(ChangeTarget target, string state) => state;
     }
 
-    private sealed class FakeDialogs : IDialogService
+    internal sealed class FakeDialogs : IDialogService
     {
         public List<DialogRequest> Shown { get; } = [];
         public bool Answer { get; set; }

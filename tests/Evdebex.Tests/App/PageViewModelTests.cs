@@ -1,8 +1,8 @@
 /*
- * The pages' view models over a journal in a temporary folder and an in-memory executor: the
- * Performance page's row revert keeps its outcome line through the row's refresh, and the Network
- * page drops a stale adapter's DNS read, whose error here is the unsupported-build refusal that
- * this machine gives.
+ * The pages' view models over a journal in a temporary folder, with the flows tests' in-memory
+ * executor and dialogs: the Performance page's row revert keeps its outcome line through the row's
+ * refresh, and the Network page drops a stale adapter's DNS read, whose error here is the
+ * unsupported-build refusal that this machine gives.
  */
 using Evdebex.App.Services;
 using Evdebex.App.ViewModels;
@@ -18,7 +18,7 @@ public sealed class PageViewModelTests : IDisposable
 {
     private readonly DirectoryInfo _dir = Directory.CreateTempSubdirectory("evdebex-pages-");
     private readonly OperationJournal _journal;
-    private readonly FakeExecutor _executor = new();
+    private readonly OperationFlowsTests.FakeExecutor _executor = new();
     private readonly ChangeServices _services;
 
     public PageViewModelTests()
@@ -46,7 +46,7 @@ public sealed class PageViewModelTests : IDisposable
     {
         var item = new ActionItemViewModel(PerformanceCatalog.Find("perf.MenuDelay")!) { RevertOperationId = Applied("perf.MenuDelay") };
         _executor.State = "100";
-        var vm = new PerformanceViewModel(_services, new YesDialogs(), null!);
+        var vm = new PerformanceViewModel(_services, new OperationFlowsTests.FakeDialogs { Answer = true }, null!);
 
         await vm.RevertCommand.ExecuteAsync(item);
 
@@ -62,7 +62,7 @@ public sealed class PageViewModelTests : IDisposable
         var (a, b) = (Adapter(Guid.NewGuid()), Adapter(Guid.NewGuid()));
         Applied(DnsChangeAction.IdFor(a.Info.Id));
         long revertB = Applied(DnsChangeAction.IdFor(b.Info.Id));
-        var vm = new NetworkViewModel(_services, new YesDialogs());
+        var vm = new NetworkViewModel(_services, new OperationFlowsTests.FakeDialogs { Answer = true });
         var ui = new QueuedContext();
         var previous = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(ui);
@@ -91,23 +91,5 @@ public sealed class PageViewModelTests : IDisposable
         public int Count { get { lock (_posted) return _posted.Count; } }
         public override void Post(SendOrPostCallback d, object? state) { lock (_posted) _posted.Add((d, state)); }
         public void Run(int index) => _posted[index].Callback(_posted[index].State);
-    }
-
-    private sealed class FakeExecutor : IChangeExecutor
-    {
-        public string State { get; set; } = "";
-        public Task<string> CaptureAsync(ChangeTarget target, CancellationToken cancellationToken) => Task.FromResult(State);
-        public Task ApplyAsync(ChangeTarget target, string state, CancellationToken cancellationToken)
-        {
-            State = state;
-            return Task.CompletedTask;
-        }
-        public bool StatesEqual(ChangeTarget target, string a, string b) => a == b;
-        public string Describe(ChangeTarget target, string state) => state;
-    }
-
-    private sealed class YesDialogs : IDialogService
-    {
-        public bool Show(DialogRequest request) => true;
     }
 }
