@@ -24,7 +24,7 @@ namespace Evdebex.Tests.App;
 public class StringsTests
 {
     private static readonly string Root = FindRoot();
-    private static readonly string Localization = Path.Combine(Root, "004_EvdebexApp", "src", "Localization");
+    private static readonly string Localization = Path.Combine(Root, "Evdebex.App", "Localization");
 
     private static string FindRoot()
     {
@@ -46,10 +46,12 @@ public class StringsTests
         var tr = new Regex(@"\{loc:Tr ([A-Za-z0-9_]+)\}");
         // Any whole literal handed to Loc, with or without an underscore, in every folder.
         var loc = new Regex(@"Loc\.Instance(?:\[|\.Format\()\s*""([^""]+)""\s*[\],)]");
-        var keyFolders = new[] { "004_EvdebexApp", "006_EvdebexOptimization", "010_EvdebexNetwork" };
-        foreach (var folder in Directory.EnumerateDirectories(Root, "0*_Evdebex*").Select(Path.GetFileName))
+        var keyFolders = new[] { "Evdebex.App", "Evdebex.Optimization", "Evdebex.Network" };
+        foreach (var folder in Directory.EnumerateDirectories(Root, "Evdebex.*").Select(Path.GetFileName))
         {
-            foreach (var file in Directory.EnumerateFiles(Path.Combine(Root, folder!, "src"), "*.*", SearchOption.AllDirectories))
+            var output = new[] { "bin", "obj" }.Select(d => Path.Combine(Root, folder!, d) + Path.DirectorySeparatorChar).ToList();
+            foreach (var file in Directory.EnumerateFiles(Path.Combine(Root, folder!), "*.*", SearchOption.AllDirectories)
+                         .Where(f => !output.Any(o => f.StartsWith(o, StringComparison.Ordinal))))
             {
                 var text = File.ReadAllText(file);
                 var found = file.EndsWith(".cs", StringComparison.Ordinal) ? (keyFolders.Contains(folder) ? key.Matches(text) : null)
