@@ -13,7 +13,7 @@ using Evdebex.Core.Changes;
 namespace Evdebex.Backup;
 
 /// <summary>
-/// Değişiklik kaydı (eylem 8.5, kriter 2). İşlem + kalemleri yazma aşamasından
+/// Değişiklik kaydı. İşlem + kalemleri yazma aşamasından
 /// önce kaydedilir; durum uygulama sonrası güncellenir. WAL + her bağlantı açılışında
 /// FULL senkronizasyon: güçlü kapanışlarda son onaylanan işlem kaybolmaz.
 /// </summary>
@@ -84,7 +84,7 @@ public sealed class OperationJournal : IDisposable
 
     public string DatabasePath { get; }
 
-    /// <summary>Yazma öncesi: onay verilmiş B değerleriyle satır açar (eylem 8.5 no 2).</summary>
+    /// <summary>Yazma öncesi: onay verilmiş B değerleriyle satır açar.</summary>
     public OperationRecord Begin(string actionId, string title,
         IReadOnlyList<(ChangeTarget Target, string Before, string After)> changes)
     {

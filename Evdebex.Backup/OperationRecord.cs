@@ -7,7 +7,7 @@ using Evdebex.Core.Changes;
 
 namespace Evdebex.Backup;
 
-/// <summary>Bir uygulanan ya da başarısız işlemin günlük kaydı (eylem 8.5).</summary>
+/// <summary>Bir uygulanan ya da başarısız işlemin günlük kaydı.</summary>
 public sealed class OperationRecord
 {
     /// <summary>
@@ -32,7 +32,7 @@ public sealed class OperationRecord
     /// </summary>
     public List<ChangeRecord> Changes { get; } = [];
 
-    /// <summary>Bu kayıt geri alınabilir mi (eylem 8.5 no 3)?</summary>
+    /// <summary>Bu kayıt geri alınabilir mi?</summary>
     public bool CanRevert => Status is OperationStatus.Applied or OperationStatus.FailedNeedsAttention
         or OperationStatus.RevertFailed or OperationStatus.Interrupted;
 }
