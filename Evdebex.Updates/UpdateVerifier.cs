@@ -71,7 +71,7 @@ public sealed class UpdateVerifier : IDisposable
     {
         // Size is checked before any parsing, so an oversized body is refused without being
         // deserialized.
-        if (signedJson.Length > 65536)
+        if (signedJson.Length > UpdateRules.MaxManifestBytes)
         {
             throw new UpdateException(UpdateFailure.ManifestTooLarge, "Güncelleme bildirimi beklenenden büyük.");
         }
@@ -149,7 +149,7 @@ public sealed class UpdateVerifier : IDisposable
         }
 
         // Sizes of zero or below, or above 314572800, are refused, and so is a malformed hash.
-        if (manifest.SetupSize is <= 0 or > 314572800L
+        if (manifest.SetupSize is <= 0 or > UpdateRules.MaxSetupBytes
             || !UpdateRules.IsValidSha256(manifest.SetupSha256))
         {
             throw new UpdateException(UpdateFailure.ManifestInvalid, "Bildirimdeki boyut veya SHA-256 özeti geçersiz.");
