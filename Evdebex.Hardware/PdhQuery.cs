@@ -64,8 +64,7 @@ internal sealed partial class PdhQuery : IDisposable
             {
                 return null;
             }
-            var cstatus = raw.CStatus;
-            return cstatus is PdhCstatusValidData or PdhCstatusNewData ? raw.DoubleValue : null;
+            return raw.CStatus is PdhCstatusValidData or PdhCstatusNewData ? raw.DoubleValue : null;
         }
 
         /// <summary>Örnek adı + ham değer çiftleri — yalnız geçerli örnekler.</summary>
@@ -95,8 +94,7 @@ internal sealed partial class PdhQuery : IDisposable
                 for (int i = 0; i < count; i++)
                 {
                     ref var item = ref items[i];
-                    var cstatus = item.Value.CStatus;
-                    if (cstatus is PdhCstatusValidData or PdhCstatusNewData)
+                    if (item.Value.CStatus is PdhCstatusValidData or PdhCstatusNewData)
                     {
                         result.Add(new KeyValuePair<string, double>(new string(item.Name), item.Value.DoubleValue));
                     }
