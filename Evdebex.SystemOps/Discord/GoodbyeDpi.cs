@@ -54,7 +54,7 @@ public sealed class GoodbyeDpiHandler : IChangeHandler
     public const string DisplayName = "OxPerf GoodbyeDPI";
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
 
-    public string Kind => "dpi";
+    public string Kind => ChangeKinds.DpiService;
 
     public string Capture(string path)
     {
@@ -210,7 +210,7 @@ public sealed class GoodbyeDpiHandler : IChangeHandler
         // Any running service from the scan blocks the start unless its name matches the managed
         // service, compared without regard to case.
         DpiServiceInfo? conflict = DpiServiceScanner.Scan()
-            .FirstOrDefault(s => s.Running && !string.Equals(s.Name, "EvdebexGoodbyeDPI", StringComparison.OrdinalIgnoreCase));
+            .FirstOrDefault(s => s.Running && !string.Equals(s.Name, ChangeKinds.DpiServicePath, StringComparison.OrdinalIgnoreCase));
         if (conflict is not null)
             throw new ChangeException($"Bu bilgisayarda başka bir GoodbyeDPI hizmeti çalışıyor ({conflict.Name}). İkisi aynı anda çalışamaz.");
         if (DpiServiceScanner.IsOtherDpiToolRunning())
@@ -221,7 +221,7 @@ public sealed class GoodbyeDpiHandler : IChangeHandler
     {
         // The comparison is exact and case-sensitive, and uses the same name that EnsureNoConflict
         // skips.
-        if (path != "EvdebexGoodbyeDPI")
+        if (path != ChangeKinds.DpiServicePath)
             throw new ChangeException("Geçersiz GoodbyeDPI hedefi: " + path);
     }
 
