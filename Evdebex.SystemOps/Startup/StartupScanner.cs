@@ -242,10 +242,10 @@ public static partial class StartupScanner
         {
             return (SignatureStatus.Verified, subject);
         }
-        string? product = null;
+        string? company = null;
         try
         {
-            product = System.Diagnostics.FileVersionInfo.GetVersionInfo(path).CompanyName?.Trim();
+            company = System.Diagnostics.FileVersionInfo.GetVersionInfo(path).CompanyName?.Trim();
         }
         catch (FileNotFoundException)
         {
@@ -253,7 +253,7 @@ public static partial class StartupScanner
         // Every other nonzero verdict, and a zero verdict with no subject, is reported as
         // Invalid. The publisher is the version-info company name when present, otherwise the
         // certificate subject.
-        return (result == TrustENoSignature ? SignatureStatus.NoEmbeddedSignature : SignatureStatus.Invalid, string.IsNullOrWhiteSpace(product) ? subject : product);
+        return (result == TrustENoSignature ? SignatureStatus.NoEmbeddedSignature : SignatureStatus.Invalid, string.IsNullOrWhiteSpace(company) ? subject : company);
     }
 
     /// <summary>
