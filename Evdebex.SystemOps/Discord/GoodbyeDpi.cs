@@ -70,14 +70,13 @@ public sealed class GoodbyeDpiHandler : IChangeHandler
         uint status = Scm.GetState(service, path);
         // A service that is still starting counts as running, so a state captured mid-start
         // matches a desired Running state.
-        bool running = status is Scm.ServiceRunning or Scm.ServiceStartPending;
         return new GoodbyeDpiState
         {
             Installed = true,
             Method = parsed?.Method.Id ?? "Unknown",
             Scope = parsed?.Scope,
             AutoStart = start == Scm.ServiceAutoStart,
-            Running = running
+            Running = status is Scm.ServiceRunning or Scm.ServiceStartPending
         }.ToJson();
     }
 
