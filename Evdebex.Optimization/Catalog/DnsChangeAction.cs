@@ -55,7 +55,7 @@ public sealed class DnsChangeAction : IOptimizationAction
     public bool IsApplicable(SystemProfile profile)
     {
         ArgumentNullException.ThrowIfNull(profile);
-        return profile.WindowsBuild >= 19041;
+        return profile.WindowsBuild >= DnsServerHandler.MinimumBuild;
     }
 
     public IReadOnlyList<PlannedChange> PlanChanges()
