@@ -352,7 +352,7 @@ public sealed class MemoryOptimizer : IShutdownParticipant, IDisposable
         var privilege = outcome.Report.Elevated ? PrivilegeLevel.Administrator : PrivilegeLevel.User;
         // Rows use the journal's desired/actual shape: the summary pairs the before snapshot with
         // the after snapshot, and each step pairs the fixed selected text with its result.
-        var geometry = new List<(ChangeTarget Target, string Desired, string Actual)>
+        var rows = new List<(ChangeTarget Target, string Desired, string Actual)>
         {
             (new ChangeTarget("memory", "summary", privilege),
              MemoryTexts.Snapshot(outcome.Before),
@@ -362,7 +362,7 @@ public sealed class MemoryOptimizer : IShutdownParticipant, IDisposable
         {
             // Step privilege comes from the area itself, not from how this run was executed.
             var requiresAdmin = MemoryAreaInfo.RequiresAdministrator(step.Area);
-            geometry.Add((new ChangeTarget(
+            rows.Add((new ChangeTarget(
                 "memory",
                 step.Area.ToString(),
                 requiresAdmin ? PrivilegeLevel.Administrator : PrivilegeLevel.User),
@@ -396,7 +396,7 @@ public sealed class MemoryOptimizer : IShutdownParticipant, IDisposable
             journal.RecordCompleted(
                 "memory.clean",
                 title,
-                geometry,
+                rows,
                 outcome.Status,
                 failures.Count > 0 ? string.Join(Environment.NewLine, failures) : null,
                 outcome.StartedUtc,
