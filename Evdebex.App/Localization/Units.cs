@@ -49,13 +49,11 @@ public static class Units
         // "215 Kbps". Rates under 500 bits show as "0 Kbps".
         var bits = bytesPerSecond * 8;
 
-        var number = bits >= 1_000_000_000
+        return bits >= 1_000_000_000
             ? (bits / 1_000_000_000).ToString("F2", Loc.Instance.Culture) + " Gbps"
             : bits >= 1_000_000
                 ? (bits / 1_000_000).ToString("F1", Loc.Instance.Culture) + " Mbps"
                 : (bits / 1_000).ToString("F0", Loc.Instance.Culture) + " Kbps";
-
-        return number;
     }
 
 

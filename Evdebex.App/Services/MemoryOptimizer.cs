@@ -313,8 +313,7 @@ public sealed class MemoryOptimizer : IShutdownParticipant, IDisposable
 
                 // Settings are re-read on every run, so toggling notifications takes effect
                 // without restarting the loop.
-                var current = _settings();
-                if (current.MemoryAutoNotify)
+                if (_settings().MemoryAutoNotify)
                 {
                     // A failed status gets a fixed message; otherwise the text shows recovered
                     // bytes to one decimal and usage after cleaning, falling back to this tick's
