@@ -313,8 +313,7 @@ public sealed class MemoryOptimizer : IShutdownParticipant, IDisposable
 
                 // Settings are re-read on every run, so toggling notifications takes effect
                 // without restarting the loop.
-                var current = _settings();
-                if (current.MemoryAutoNotify)
+                if (_settings().MemoryAutoNotify)
                 {
                     // A failed status gets a fixed message; otherwise the text shows recovered
                     // bytes to one decimal and usage after cleaning, falling back to this tick's
@@ -352,7 +351,7 @@ public sealed class MemoryOptimizer : IShutdownParticipant, IDisposable
         var privilege = outcome.Report.Elevated ? PrivilegeLevel.Administrator : PrivilegeLevel.User;
         // Rows use the journal's desired/actual shape: the summary pairs the before snapshot with
         // the after snapshot, and each step pairs the fixed selected text with its result.
-        var geometry = new List<(ChangeTarget Target, string Desired, string Actual)>
+        var rows = new List<(ChangeTarget Target, string Desired, string Actual)>
         {
             (new ChangeTarget("memory", "summary", privilege),
              MemoryTexts.Snapshot(outcome.Before),
@@ -362,7 +361,7 @@ public sealed class MemoryOptimizer : IShutdownParticipant, IDisposable
         {
             // Step privilege comes from the area itself, not from how this run was executed.
             var requiresAdmin = MemoryAreaInfo.RequiresAdministrator(step.Area);
-            geometry.Add((new ChangeTarget(
+            rows.Add((new ChangeTarget(
                 "memory",
                 step.Area.ToString(),
                 requiresAdmin ? PrivilegeLevel.Administrator : PrivilegeLevel.User),
@@ -396,7 +395,7 @@ public sealed class MemoryOptimizer : IShutdownParticipant, IDisposable
             journal.RecordCompleted(
                 "memory.clean",
                 title,
-                geometry,
+                rows,
                 outcome.Status,
                 failures.Count > 0 ? string.Join(Environment.NewLine, failures) : null,
                 outcome.StartedUtc,
