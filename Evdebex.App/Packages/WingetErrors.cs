@@ -9,7 +9,7 @@ public static class WingetErrors
 {
     private const int NoApplicableInstaller = unchecked((int)0x8A150010);
     private const int HashMismatch = unchecked((int)0x8A150011);
-    private const int NoPackageFound = unchecked((int)0x8A150014);
+    internal const int NoPackageFound = unchecked((int)0x8A150014);
     private const int DownloadFailed = unchecked((int)0x8A150008);
     private const int RequiresAdmin = unchecked((int)0x8A150019);
     private const int UpdateNotApplicable = unchecked((int)0x8A15002B);

@@ -369,9 +369,9 @@ public sealed partial class AppsViewModel : PageViewModel
             // screen.
             SearchResults.Clear();
 
-            // NoPackagesFound counts as an empty result rather than a failure; any other
+            // NoPackageFound counts as an empty result rather than a failure; any other
             // unsuccessful exit is reported through Describe.
-            if (!result.Succeeded && result.ExitCode != NoPackagesFound)
+            if (!result.Succeeded && result.ExitCode != WingetErrors.NoPackageFound)
             {
                 StatusMessage = Loc.Instance.Format("Apps_QueryFailed", Describe(result));
                 return;
@@ -423,7 +423,7 @@ public sealed partial class AppsViewModel : PageViewModel
         {
             var result = await _winget.RunAsync(WingetCommand.List()).ConfigureAwait(true);
 
-            if (!result.Succeeded && result.ExitCode != NoPackagesFound)
+            if (!result.Succeeded && result.ExitCode != WingetErrors.NoPackageFound)
             {
                 StatusMessage = Loc.Instance.Format("Apps_QueryFailed", Describe(result));
                 return;
@@ -503,7 +503,7 @@ public sealed partial class AppsViewModel : PageViewModel
             // than stale rows.
             Updates.Clear();
 
-            if (!result.Succeeded && result.ExitCode != NoPackagesFound)
+            if (!result.Succeeded && result.ExitCode != WingetErrors.NoPackageFound)
             {
                 StatusMessage = Loc.Instance.Format("Apps_QueryFailed", Describe(result));
                 return;
@@ -779,9 +779,6 @@ public sealed partial class AppsViewModel : PageViewModel
     }
 
     // ---------------------------------------------------------------- yardımcılar
-
-    /// <summary>Winget'in "paket bulunamadı" çıkış kodu.</summary>
-    private const int NoPackagesFound = unchecked((int)0x8A150014);
 
     /// <summary>
     /// Raised after any selection change or list rebuild. It refreshes counts, button texts and the
