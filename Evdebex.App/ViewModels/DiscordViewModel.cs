@@ -144,7 +144,7 @@ public sealed partial class DiscordViewModel : ObservableObject
         ? Loc.Instance.Format("Dpi_Package_Installed", "0.2.3rc3-turkey")
         : _downloaded
             ? Loc.Instance.Format("Dpi_Package_Downloaded", "0.2.3rc3-turkey")
-            : Loc.Instance.Format("Dpi_Package_None", "0.2.3rc3-turkey", FormatSize(308802));
+            : Loc.Instance.Format("Dpi_Package_None", "0.2.3rc3-turkey", FormatSize(GoodbyeDpiPackage.ZipSize));
 
     public string? ExternalText
     {
@@ -402,7 +402,7 @@ public sealed partial class DiscordViewModel : ObservableObject
             Loc.Instance["Dpi_DownloadConfirm"], Loc.Instance["Dialog_Cancel"], DialogKind.Info,
             new[]
             {
-                Loc.Instance.Format("Dpi_Download_File", "goodbyedpi-0.2.3rc3-turkey.zip", FormatSize(308802)),
+                Loc.Instance.Format("Dpi_Download_File", "goodbyedpi-0.2.3rc3-turkey.zip", FormatSize(GoodbyeDpiPackage.ZipSize)),
                 Loc.Instance.Format("Dpi_Download_Source", "github.com/example-dev/GoodbyeDPI-Turkey"),
                 Loc.Instance.Format("Dpi_Download_Hash", "b1f93b2e9434d93c5321275c4a3d0a87f3b822c552eceabdbeb1610c879e1863")
             },
