@@ -197,7 +197,7 @@ public sealed partial class DiscordViewModel : ObservableObject
     {
         try
         {
-            var (state, external, otool, downloaded, installedFiles) = await Task.Run(() =>
+            var (state, external, otherToolRunning, downloaded, installedFiles) = await Task.Run(() =>
             {
                 // Capture and Parse run inside Task.Run, so the reads and the service scan stay
                 // off the UI thread. ConfigureAwait(true) brings the field assignments back onto
@@ -218,7 +218,7 @@ public sealed partial class DiscordViewModel : ObservableObject
             // the previous values and sets only _readError.
             _state = state;
             _external = external;
-            _otherToolRunning = otool;
+            _otherToolRunning = otherToolRunning;
             _downloaded = downloaded;
             _installedFiles = installedFiles;
             _readError = null;
