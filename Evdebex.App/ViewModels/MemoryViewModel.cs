@@ -344,10 +344,9 @@ public sealed partial class MemoryViewModel : PageViewModel
 
     private void UpdateAuto(Action<Evdebex.Core.Settings.AppSettings> change)
     {
-        var error=_host.UpdateSettings(change);
         // The status takes the update result directly, so a successful update also clears any
         // earlier message.
-        StatusMessage=error;
+        StatusMessage=_host.UpdateSettings(change);
         _optimizer.ApplySettings();
         OnPropertyChanged(nameof(AutoEnabled));
         OnPropertyChanged(nameof(AutoThreshold));

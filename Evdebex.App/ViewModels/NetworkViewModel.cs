@@ -840,8 +840,7 @@ public sealed partial class NetworkViewModel : PageViewModel
             OnPropertyChanged(nameof(HasManyAdapters));
 
             // Only the first running service that redirects DNS is kept.
-            DpiServiceInfo? localRedirect = await Task.Run(() => DpiServiceScanner.Scan().FirstOrDefault(s => s.Running && s.DnsRedirect != null)).ConfigureAwait(true);
-            _localRedirect = localRedirect;
+            _localRedirect = await Task.Run(() => DpiServiceScanner.Scan().FirstOrDefault(s => s.Running && s.DnsRedirect != null)).ConfigureAwait(true);
             OnPropertyChanged(nameof(InterceptionText));
             OnPropertyChanged(nameof(ProvidersNote));
 
@@ -851,8 +850,7 @@ public sealed partial class NetworkViewModel : PageViewModel
 
             if (checkInterception)
             {
-                bool intercepted = await Task.Run(() => DnsProbe.DetectInterceptionAsync(CancellationToken.None)).ConfigureAwait(true);
-                InterceptionDetected = intercepted;
+                InterceptionDetected = await Task.Run(() => DnsProbe.DetectInterceptionAsync(CancellationToken.None)).ConfigureAwait(true);
             }
         }
         catch (Exception ex)
