@@ -102,18 +102,18 @@ public sealed partial class HomeViewModel : PageViewModel, IShutdownParticipant,
 
     // ---------------------------------------------------------------- metrikler
 
-    public string CpuValue => _last?.CpuPercent is { } a ? Units.Percent(a) : "—";
+    public string CpuValue => _last?.CpuPercent is { } a ? Units.Percent(a) : NotAvailable;
     /// <summary>
     /// Converts MHz to GHz with two decimals in the UI culture, e.g. 3600 becomes "3.60 GHz" (or
     /// "3,60 GHz" with a comma-decimal culture).
     /// </summary>
-    public string CpuSpeed => _last?.CpuMHz is { } mhz ? (mhz / 1000.0).ToString("F2", Loc.Instance.Culture) + " GHz" : "—";
+    public string CpuSpeed => _last?.CpuMHz is { } mhz ? (mhz / 1000.0).ToString("F2", Loc.Instance.Culture) + " GHz" : NotAvailable;
     public string CpuTemperature => FormatTemp(_last?.CpuTemperatureC);
     public bool CpuTemperatureUnavailable => _last?.CpuTemperatureC == null;
-    public string CpuName => _inventory?.Cpu?.Name ?? "—";
+    public string CpuName => _inventory?.Cpu?.Name ?? NotAvailable;
 
     public string GpuName => PrimaryGpu?.Name ?? Loc.Instance["Home_NoGpu"];
-    public string GpuValue => PrimaryGpu?.UsagePercent is { } a ? Units.Percent(a) : "—";
+    public string GpuValue => PrimaryGpu?.UsagePercent is { } a ? Units.Percent(a) : NotAvailable;
     public string GpuMemory
     {
         get
@@ -123,7 +123,7 @@ public sealed partial class HomeViewModel : PageViewModel, IShutdownParticipant,
             // total with none.
             return g?.DedicatedUsedBytes is { } used && g.DedicatedTotalBytes > 0
                 ? Units.Bytes(used, 1) + " / " + Units.Bytes(g.DedicatedTotalBytes, 0)
-                : "—";
+                : NotAvailable;
         }
     }
     public string GpuTemperature => FormatTemp(PrimaryGpu?.TemperatureC);
@@ -133,28 +133,28 @@ public sealed partial class HomeViewModel : PageViewModel, IShutdownParticipant,
     /// The total &gt; 0 test prevents division by zero; e.g. 8 GB used of 16 GB gives 50 %.
     /// </summary>
     public string MemoryValue => _last is { MemoryUsedBytes: { } used, MemoryTotalBytes: { } total } && total > 0
-        ? Units.Percent(100.0 * used / total) : "—";
+        ? Units.Percent(100.0 * used / total) : NotAvailable;
     /// <summary>
     /// Only requires both byte values to be present; there is no division here, so a zero total
     /// still prints.
     /// </summary>
     public string MemoryDetail => _last is { MemoryUsedBytes: { } used, MemoryTotalBytes: { } total }
-        ? Units.Bytes(used, 1) + " / " + Units.Bytes(total, 1) : "—";
+        ? Units.Bytes(used, 1) + " / " + Units.Bytes(total, 1) : NotAvailable;
     public string MemoryHardware
     {
         get
         {
             var m = _inventory?.Memory;
-            return m is null ? "—" : FormatMemoryHardware(m);
+            return m is null ? NotAvailable : FormatMemoryHardware(m);
         }
     }
 
-    public string DiskValue => _last?.DiskActivePercent is { } a ? Units.Percent(a) : "—";
-    public string DiskRead => _last?.DiskReadBytesPerSec is { } a ? Units.BytesPerSecond(a) : "—";
-    public string DiskWrite => _last?.DiskWriteBytesPerSec is { } a ? Units.BytesPerSecond(a) : "—";
+    public string DiskValue => _last?.DiskActivePercent is { } a ? Units.Percent(a) : NotAvailable;
+    public string DiskRead => _last?.DiskReadBytesPerSec is { } a ? Units.BytesPerSecond(a) : NotAvailable;
+    public string DiskWrite => _last?.DiskWriteBytesPerSec is { } a ? Units.BytesPerSecond(a) : NotAvailable;
 
-    public string NetworkDown => _last?.NetworkDownBytesPerSec is { } a ? Units.BitsPerSecond(a) : "—";
-    public string NetworkUp => _last?.NetworkUpBytesPerSec is { } a ? Units.BitsPerSecond(a) : "—";
+    public string NetworkDown => _last?.NetworkDownBytesPerSec is { } a ? Units.BitsPerSecond(a) : NotAvailable;
+    public string NetworkUp => _last?.NetworkUpBytesPerSec is { } a ? Units.BitsPerSecond(a) : NotAvailable;
     /// <summary>
     /// A snapshot with zero adapters shows the no-network text; no snapshot at all shows a dash.
     /// </summary>
@@ -162,9 +162,9 @@ public sealed partial class HomeViewModel : PageViewModel, IShutdownParticipant,
         ? s.NetworkAdapters != 0
             ? Loc.Instance.Format("Home_Adapters", s.NetworkAdapters)
             : Loc.Instance["Home_NoNetwork"]
-        : "—";
+        : NotAvailable;
 
-    public string Uptime => _last is { } s ? Units.Duration(s.Uptime) : "—";
+    public string Uptime => _last is { } s ? Units.Duration(s.Uptime) : NotAvailable;
 
     /// <summary>
     /// Scan time is stored in UTC and shown in local time with the culture's short "g" pattern.
