@@ -141,10 +141,10 @@ public sealed partial class DiscordViewModel : ObservableObject
     /// bytes becomes 308802 / 1024 ≈ 301.6, shown as "302 KB" by the N0 format.
     /// </summary>
     public string PackageText => _installedFiles
-        ? Loc.Instance.Format("Dpi_Package_Installed", "0.2.3rc3-turkey")
+        ? Loc.Instance.Format("Dpi_Package_Installed", GoodbyeDpiPackage.Version)
         : _downloaded
-            ? Loc.Instance.Format("Dpi_Package_Downloaded", "0.2.3rc3-turkey")
-            : Loc.Instance.Format("Dpi_Package_None", "0.2.3rc3-turkey", FormatSize(GoodbyeDpiPackage.ZipSize));
+            ? Loc.Instance.Format("Dpi_Package_Downloaded", GoodbyeDpiPackage.Version)
+            : Loc.Instance.Format("Dpi_Package_None", GoodbyeDpiPackage.Version, FormatSize(GoodbyeDpiPackage.ZipSize));
 
     public string? ExternalText
     {
@@ -404,7 +404,7 @@ public sealed partial class DiscordViewModel : ObservableObject
             {
                 Loc.Instance.Format("Dpi_Download_File", "goodbyedpi-0.2.3rc3-turkey.zip", FormatSize(GoodbyeDpiPackage.ZipSize)),
                 Loc.Instance.Format("Dpi_Download_Source", "github.com/example-dev/GoodbyeDPI-Turkey"),
-                Loc.Instance.Format("Dpi_Download_Hash", "b1f93b2e9434d93c5321275c4a3d0a87f3b822c552eceabdbeb1610c879e1863")
+                Loc.Instance.Format("Dpi_Download_Hash", GoodbyeDpiPackage.ZipSha256)
             },
             Loc.Instance["Dpi_DownloadNote"])))
             return false;
