@@ -940,7 +940,7 @@ public sealed partial class NetworkViewModel : PageViewModel
         }
         else if (v4now.IsAutomatic && (_currentV6 == null || _currentV6.IsAutomatic))
         {
-            current = "Automatic";
+            current = DnsProviderViewModel.AutomaticId;
         }
         else
         {
